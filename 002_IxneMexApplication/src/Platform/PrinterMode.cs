@@ -1,0 +1,4 @@
+namespace IxneMex.Application.Platform;
+
+/// <summary>How the receipt is printed.</summary>
+public enum PrinterMode { None, EscPos, Windows }
