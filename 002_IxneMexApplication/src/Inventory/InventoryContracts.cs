@@ -1,5 +1,4 @@
 using IxneMex.Domain.Inventory;
-using IxneMex.Domain.Products;
 
 namespace IxneMex.Application.Inventory;
 

@@ -74,17 +74,17 @@ public sealed class InventoryService
             {
                 // The variant must be one of the product's own Variants; a variant that belongs to
                 // another product is rejected.
-                if (product.Variants.All(v => v.Id != vid)) throw new ValidationException("err.stock.variant");
+                if (product.Variants.All(v => v.Id != vid)) throw new StockRuleException("err.stock.variant");
             }
             else if (r.BatchId is { } bid)
             {
-                var batch = await db.Batches.FirstOrDefaultAsync(b => b.Id == bid) ?? throw new ValidationException("err.stock.batch");
-                if (batch.ProductId != product.Id) throw new ValidationException("err.stock.batch");
+                var batch = await db.Batches.FirstOrDefaultAsync(b => b.Id == bid) ?? throw new StockRuleException("err.stock.batch");
+                if (batch.ProductId != product.Id) throw new StockRuleException("err.stock.batch");
                 // A batch's expiry may be corrected only by an incoming movement; an outgoing one
                 // that names a different date fails.
                 if (r.ExpiryDate is { } exp && exp != batch.ExpiryDate)
                 {
-                    if (!IsIn(r.Type)) throw new ValidationException("err.stock.expiry.nochange");
+                    if (!IsIn(r.Type)) throw new StockRuleException("err.stock.expiry.nochange");
                     batch.ExpiryDate = exp;
                 }
             }
@@ -92,12 +92,12 @@ public sealed class InventoryService
             {
                 // The batch number is trimmed first, so whitespace alone gives length 0 and is
                 // rejected, as is anything over 60 characters.
-                if (no.Length == 0 || no.Length > 60) throw new ValidationException("err.stock.batch");
+                if (no.Length == 0 || no.Length > 60) throw new StockRuleException("err.stock.batch");
                 var batch = await db.Batches.FirstOrDefaultAsync(b => b.ProductId == product.Id && b.BatchNo == no)
                     ?? new Batch { ProductId = product.Id, BatchNo = no, ExpiryDate = r.ExpiryDate };
                 // An existing batch is already tracked and left as is, while a new one is Detached
                 // and must be added so it is saved.
-                if (db.Entry(batch).State == Microsoft.EntityFrameworkCore.EntityState.Detached) db.Batches.Add(batch);
+                if (db.Batches.Entry(batch).State == Microsoft.EntityFrameworkCore.EntityState.Detached) db.Batches.Add(batch);
             }
 
             // تكلفة الوارد: الافتتاحي يحدّد التكلفة، وغيره لا يخالف تكلفة قائمة.
@@ -107,22 +107,21 @@ public sealed class InventoryService
                 // product has no cost yet (0), and a different nonzero cost is a fatal mismatch.
                 if (r.Type == MovementType.OpeningIn) product.Cost = uc;
                 else if (product.Cost == 0m) product.Cost = uc;
-                else if (product.Cost != uc) throw new ValidationException(new Notice("err.stock.cost.mismatch", Fatal: true));
+                else if (product.Cost != uc) throw new StockRuleException("err.stock.cost.mismatch");
             }
 
-            StockMovement? moved;
-            if (r.SerialNumbers is { Count: > 0 } list)
+            if (r.Serials is { Count: > 0 } list)
             {                                // إدخال/إخراج بالسيريالات: كمية + تكلفة وحدة من المستند
                 // The serial path writes movements with no variant or batch, so it is refused for
-                // a product that carries a VariantId.
-                if (product.VariantId is not null) throw new ValidationException("err.serial.notonvariant");
-                if (r.UnitCost is not { } scost) throw new ValidationException("err.stock.unitcost");
+                // a request that carries a VariantId.
+                if (r.VariantId is not null) throw new StockRuleException("err.serial.notonvariant");
+                if (r.UnitCost is not { } scost) throw new StockRuleException("err.stock.unitcost");
                 // Each serial is one unit, so a quantity of 3 needs exactly three serials.
-                if (list.Count != (int)r.Qty) throw new ValidationException("err.serial.countmismatch");
+                if (list.Count != (int)r.Qty) throw new StockRuleException("err.serial.countmismatch");
                 var distinct = list.Select(s => s.Trim()).Where(s => s.Length > 0).Distinct().ToList();
                 // Serials are trimmed and blanks and repeats dropped, so any loss means bad input:
                 // ["A", " A"] becomes ["A"], whose count 1 is not 2, and the request fails.
-                if (distinct.Count != list.Count || distinct.Any(s => s.Length > 60)) throw new ValidationException("err.serial.invalid");
+                if (distinct.Count != list.Count || distinct.Any(s => s.Length > 60)) throw new StockRuleException("err.serial.invalid");
                 // Each serial movement carries the full signed request quantity: positive for
                 // incoming, negative for outgoing.
                 var qty = IsIn(r.Type) ? r.Qty : -r.Qty;
@@ -133,25 +132,25 @@ public sealed class InventoryService
                         var sn = await db.SerialNumbers.FirstOrDefaultAsync(x => x.Serial == s);
                         // An unknown serial is created in stock; a known one may come back only if
                         // it was Returned for this same product.
-                        if (sn is null) db.SerialNumbers.Add(new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialState.InStock });
-                        else if (sn.Status != SerialState.Returned || sn.ProductId != product.Id)
-                            throw new ValidationException("err.serial.dup");
-                        else sn.Status = SerialState.InStock;
+                        if (sn is null) db.SerialNumbers.Add(new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialStatus.InStock });
+                        else if (sn.Status != SerialStatus.Returned || sn.ProductId != product.Id)
+                            throw new StockRuleException("err.serial.dup");
+                        else sn.Status = SerialStatus.InStock;
                     }
                     else
                     {
                         var sn = await db.SerialNumbers.FirstOrDefaultAsync(x => x.Serial == s);
                         // Issuing requires the serial to be currently InStock under this product,
                         // and it is then marked Consumed.
-                        if (sn is null || sn.Status != SerialState.InStock || sn.ProductId != product.Id)
-                            throw new ValidationException("err.serial.notinstock");
-                        sn.Status = SerialState.Consumed;
+                        if (sn is null || sn.Status != SerialStatus.InStock || sn.ProductId != product.Id)
+                            throw new StockRuleException("err.serial.notinstock");
+                        sn.Status = SerialStatus.Consumed;
                     }
                     db.StockMovements.Add(new StockMovement
                     {
-                        ProductId = product.Id, BatchId = null, VariantId = null, SerialNumberId = null, Serial = s,
+                        ProductId = product.Id, BatchId = null, VariantId = null, SerialId = null,
                         Qty = qty, Type = r.Type, UnitCost = scost,
-                        Reason = r.Reason?.Trim() ?? "", DocumentRef = r.DocumentRef?.Trim()?.Nullable(), UserName = _session.Username ?? "",
+                        Reason = r.Reason?.Trim() ?? "", UserName = _session.User?.UserName ?? "",
                     });
                 }
                 await db.SaveChangesAsync();
@@ -161,17 +160,16 @@ public sealed class InventoryService
             }
             else
             {
-                // Passes the product's CatalogKey and the signed quantity to the ledger, then
-                // copies the request's unit cost onto the first movement it returns before saving.
-                moved = (await _ledger.ApplyAsync(db, new Remainder(product.CatalogKey, null, IsIn(r.Type) ? r.Qty : -r.Qty, r.Reason?.Trim() ?? "", r.Type == MovementType.Audit ? "جرد" : "تسوية"), new StockMeta(r.Type, _session.Username ?? "", DocumentRef: r.DocumentRef?.Trim()?.Nullable()))).First();
-                moved.UnitCost = r.UnitCost;
+                // Passes the product, its variant or batch, the signed quantity and the request's
+                // unit cost (the product's cost when none is given) to the ledger before saving.
+                await _ledger.PostAsync(db, product.Id, r.VariantId, r.BatchId, null, IsIn(r.Type) ? r.Qty : -r.Qty, r.Type, r.UnitCost ?? product.Cost, r.Reason?.Trim() ?? "", null);
                 await db.SaveChangesAsync();
                 summary = $"[{r.Qty:0.###}]  {product.NameAr} / {product.NameEn}  {r.Type}";
             }
 
             // The audit entry is written inside the RunAsync callback, after the movement changes
             // have been saved.
-            await _audit.WriteAsync("stock.adjust", nameof(Product), product.Id.ToString(), summary, r.Reason?.Trim());
+            await _audit.WriteAsync("stock.adjust", nameof(Product), product.Id.ToString(), $"{summary}  {r.Reason?.Trim()}");
         });
     }
 
@@ -179,14 +177,14 @@ public sealed class InventoryService
     public async Task<IReadOnlyList<StockRow>> BalancesAsync(StockQuery q)
     {
         await using var db = _factory.Create();
-        // Inner joins keep only positive balances whose product has a matching UnitCatalogs entry.
-        // The variant shown is the product's own VariantId, and the batch is looked up per balance
+        // Inner joins keep only positive balances whose product has a matching Units entry.
+        // The variant shown is the balance's VariantId, and the batch is looked up per balance
         // row.
         var query = from b in db.StockBalances
                     join p in db.Products on b.ProductId equals p.Id
-                    join unit in db.UnitCatalogs on p.CatalogKey equals unit.Key
+                    join unit in db.Units on p.UnitId equals unit.Id
                     where b.OnHand > 0m
-                    select new { b, p, v = p.VariantId == null ? null : p.Variants.FirstOrDefault(x => x.Id == p.VariantId), bt = b.BatchId == null ? null : db.Batches.FirstOrDefault(x => x.Id == b.BatchId), unit.UnitCode };
+                    select new { b, p, v = b.VariantId == null ? null : p.Variants.FirstOrDefault(x => x.Id == b.VariantId), bt = b.BatchId == null ? null : db.Batches.FirstOrDefault(x => x.Id == b.BatchId), UnitCode = unit.Code, Barcodes = p.Barcodes.Select(c => c.Code).ToList() };
         // The category filter runs in SQL, while the text filter below runs in memory with
         // ordinal, case-sensitive Contains over SKU, barcode and both names.
         if (q.CategoryId is { } cat) query = query.Where(x => x.p.CategoryId == cat);
@@ -194,7 +192,7 @@ public sealed class InventoryService
 
         var text = q.Text?.Trim() ?? "";
         if (text.Length > 0)
-            rows = rows.Where(x => x.p.Sku.Contains(text) || (x.p.Barcode != null && x.p.Barcode.Contains(text))
+            rows = rows.Where(x => x.p.Sku.Contains(text) || x.Barcodes.Any(c => c.Contains(text))
                 || x.p.NameAr.Contains(text) || (x.p.NameEn ?? "").Contains(text)).ToList();
 
         var today = Today;
@@ -204,7 +202,7 @@ public sealed class InventoryService
             x.bt?.Id, x.bt?.BatchNo, x.bt?.ExpiryDate, x.b.OnHand, x.UnitCode, x.p.Cost, x.p.MinStock,
             x.bt?.ExpiryDate is { } e && e < today, x.bt?.ExpiryDate is { } e2 && e2 >= today && e2 <= today.AddDays(ExpiryWarningDays))).ToList();
 
-        if (q.LowStockOnly)
+        if (q.LowOnly)
         {
             // A product counts as low when MinStock is positive and its filtered rows sum to at
             // most MinStock. For example, batches of 4 and 5 against MinStock 10 give 9, so both
@@ -236,7 +234,7 @@ public sealed class InventoryService
                     from b in bb.DefaultIfEmpty()
                     join v_ in db.ProductVariants on m.VariantId equals v_.Id into ve
                     from v_ in ve.DefaultIfEmpty()
-                    join s in db.SerialNumbers on m.SerialNumberId equals s.Id into se
+                    join s in db.SerialNumbers on m.SerialId equals s.Id into se
                     from s in se.DefaultIfEmpty()
                     select new { x = m, p.NameAr, p.NameEn, p.Sku, v = v_, BatchNo = b == null ? null : b.BatchNo, Serial = s == null ? null : s.Serial };
         if (productId is not null) query = query.Where(r => r.x.ProductId == productId);
@@ -244,8 +242,8 @@ public sealed class InventoryService
         if (fromUtc is not null) query = query.Where(r => r.x.AtUtc >= fromUtc);
         if (toUtc is not null) query = query.Where(r => r.x.AtUtc < toUtc);
         if (type is not null) query = query.Where(r => r.x.Type == type);
-        // Sorting by Seq descending before Take returns the newest take movements, 500 by default.
-        var rows = await query.OrderByDescending(r => r.x.Seq).Take(take).ToListAsync();
+        // Sorting by Id descending before Take returns the newest take movements, 500 by default.
+        var rows = await query.OrderByDescending(r => r.x.Id).Take(take).ToListAsync();
         return rows.Select(r => new MovementRow(r.x.Id, r.x.AtUtc, r.NameAr, r.NameEn, r.Sku,
             r.v is null ? null : VariantText(r.v.Size, r.v.Color, r.v.Model), r.BatchNo, r.Serial, r.x.Qty, r.x.Type, r.x.UnitCost, r.x.Reason, r.x.DocumentRef, r.x.UserName)).ToList();
     }
@@ -321,6 +319,6 @@ public sealed class InventoryService
         await using var db = _factory.Create();
         // Returns only serials whose status is InStock for this product and variant, sorted by
         // serial text.
-        return await db.SerialNumbers.Where(s => s.ProductId == productId && s.VariantId == variantId && s.Status == SerialState.InStock).OrderBy(s => s.Serial).Select(s => s.Serial).ToListAsync();
+        return await db.SerialNumbers.Where(s => s.ProductId == productId && s.VariantId == variantId && s.Status == SerialStatus.InStock).OrderBy(s => s.Serial).Select(s => s.Serial).ToListAsync();
     }
 }

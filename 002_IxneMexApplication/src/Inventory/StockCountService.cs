@@ -149,8 +149,8 @@ public sealed class StockCountService(IAppDbContextFactory factory, ISessionCont
                           join b in db.Batches on l.BatchId equals b.Id into bj
                           from b in bj.DefaultIfEmpty()
                           orderby p.NameAr, l.Id
-                          select new { l, p.NameAr, p.NameEn, Sku = p.MainSku,
-                              v, BatchNo = (string?)b.BatchNumber,
+                          select new { l, p.NameAr, p.NameEn, Sku = p.Sku,
+                              v, BatchNo = (string?)b.BatchNo,
                               AllowsDecimal = p.Unit.AllowsDecimal })
                          .ToListAsync();
         // The variant label is built in memory after the query because VariantText is a C# method.

@@ -135,7 +135,7 @@ public sealed class StockLedger
             // everything back.
             await db.SaveChangesAsync();
             await tx.CommitAsync();
-            return Result.Ok();
+            return Result.Success;
         }
         catch (StockRuleException ex)
         {

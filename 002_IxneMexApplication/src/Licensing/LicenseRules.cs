@@ -11,24 +11,6 @@ using System.Text;
 namespace IxneMex.Application.Licensing;
 
 /// <summary>
-/// How the till reads its licence right now.
-/// </summary>
-public enum LicenseState
-{
-    Trial,
-    TrialEnded,
-    Valid,
-    Expiring,
-    Grace,
-    Expired,
-    WrongMachine,
-    /// <summary>The clock is more than a day behind the last date the till has
-    /// seen.</summary>
-    ClockBack,
-    NotStarted
-}
-
-/// <summary>
 /// How many days a till may start without any licence, when an ending licence
 /// starts to warn, how long a licence may be overdue before the till refuses to
 /// start, and the sealed dates the till stores about itself.

@@ -38,11 +38,11 @@ public sealed class AuditService {
     /// 1000, so a 1500-character text loses its last 500.
     /// </summary>
     public void Add(IAppDbContext db, string action, string? entity = null, string? entityId = null,
-        string? details = null, int? approvedBy = null, string? userNameOverride = null, int? userIdOverride = null)
+        string? details = null, int? approvedBy = null, string? userName = null, int? userId = null)
         => db.AuditLog.Add(new AuditEntry {
             AtUtc = _clock.UtcNow,
-            UserId = userIdOverride ?? _session.User?.Id,                       // snapshot
-            UserName = userNameOverride ?? _session.User?.UserName ?? "",        // snapshot
+            UserId = userId ?? _session.User?.Id,                       // snapshot
+            UserName = userName ?? _session.User?.UserName ?? "",        // snapshot
             TerminalCode = _session.TerminalCode,
             Action = action,
             Entity = entity,

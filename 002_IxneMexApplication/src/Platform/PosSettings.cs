@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace IxneMex.Application.Platform;
 
-public enum ScaleMode { Weight, Price }
-
 public sealed record PosSettings(decimal MaxDiscountPercent, IReadOnlyList<string> ScalePrefixes, ScaleMode ScaleMode) {
     public static PosSettings Defaults => new(10, ["20", "21", "22", "23", "24", "25", "26", "27", "28"], ScaleMode.Weight);
 }

@@ -29,9 +29,9 @@ public sealed class PosSettingsService
         // The mode is matched ignoring case, and the discount is read with the invariant culture
         // that SaveAsync writes it in, so "12.5" reads the same under any machine culture.
         return new PosSettings(
-            ParsePrefixes(map.GetValueOrDefault("pos.scale.prefixes")) ?? PosSettings.Defaults.ScalePrefixes,
-            Enum.TryParse(map.GetValueOrDefault("pos.scale.mode") ?? "Price", true, out ScaleEncoding m) ? m : ScaleEncoding.Price,
-            decimal.TryParse(map.GetValueOrDefault("pos.discount.maxPercent") ?? "0", System.Globalization.NumberStyles.Number,
+            ScalePrefixes: ParsePrefixes(map.GetValueOrDefault("pos.scale.prefixes")) ?? PosSettings.Defaults.ScalePrefixes,
+            ScaleMode: Enum.TryParse(map.GetValueOrDefault("pos.scale.mode") ?? "Price", true, out ScaleMode m) ? m : ScaleMode.Price,
+            MaxDiscountPercent: decimal.TryParse(map.GetValueOrDefault("pos.discount.maxPercent") ?? "0", System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m);
     }
 

@@ -2,7 +2,6 @@
  * Two positional records carry computed purchase amounts, one for the whole invoice and one per
  * row, with value-based equality.
  */
-using IxneMex.Domain.Entities;
 
 namespace IxneMex.Application.Purchasing;
 

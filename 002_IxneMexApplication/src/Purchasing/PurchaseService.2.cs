@@ -109,6 +109,32 @@ public sealed partial class PurchaseService(IAppDbContextFactory factory, ISessi
         try{await db.SaveChangesAsync();return Result<int>.Success(p.Id);}catch(DbUpdateConcurrencyException){return Result<int>.Fail("err.purchase.changed");}
     }
     /// <summary>
+    /// Checks a draft before it is stored: an active supplier, an invoice discount within the
+    /// discounted subtotal, and lines of known products with a positive quantity (whole for whole
+    /// units), a cost and discount that fit, a batch number for batch products, one serial per unit
+    /// for serial products, and a variant of the line's own product.
+    /// </summary>
+    private static async Task<Result> ValidateAsync(IAppDbContext db, PurchaseInput input)
+    {
+        if(!await db.Suppliers.AnyAsync(s=>s.Id==input.SupplierId&&s.IsActive))return Result.Fail("err.purchase.supplier");
+        var t=Calculate(input.Lines,input.InvoiceDiscount);
+        if(input.InvoiceDiscount<0||input.InvoiceDiscount>t.Subtotal-t.LineDiscounts)return Result.Fail("err.purchase.discount");
+        var ids=input.Lines.Select(l=>l.ProductId).Distinct().ToList();
+        var products=await db.Products.AsNoTracking().Include(p=>p.Unit).Include(p=>p.Variants).Where(p=>ids.Contains(p.Id)).ToDictionaryAsync(p=>p.Id);
+        foreach(var l in input.Lines)
+        {
+            if(!products.TryGetValue(l.ProductId,out var product))return Result.Fail("err.notFound");
+            if(l.Qty<=0)return Result.Fail("err.stock.qty");
+            if(!product.Unit.AllowsDecimal&&l.Qty!=decimal.Truncate(l.Qty))return Result.Fail("err.stock.wholeUnits");
+            if(l.UnitCost<0)return Result.Fail("err.purchase.cost");
+            if(l.Discount<0||l.Discount>R(l.Qty*l.UnitCost))return Result.Fail("err.purchase.discount");
+            if(l.VariantId is {} vid&&product.Variants.All(v=>v.Id!=vid))return Result.Fail("err.stock.variant");
+            if(product.Tracking==TrackingType.Batch&&string.IsNullOrWhiteSpace(l.BatchNo))return Result.Fail("err.stock.batch");
+            if(product.Tracking==TrackingType.Serial&&(l.Serials is null||l.Serials.Count!=l.Qty||l.Serials.Distinct().Count()!=l.Serials.Count))return Result.Fail("err.serial.count");
+        }
+        return Result.Success;
+    }
+    /// <summary>
     /// Copies the header fields and turns blank texts into null. Line Net and Tax are computed
     /// exactly as in Calculate, so the stored lines add up to the stored header totals.
     /// </summary>

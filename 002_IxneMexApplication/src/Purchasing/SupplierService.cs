@@ -51,9 +51,9 @@ public sealed class SupplierService
         return await q.OrderBy(s => s.Name)
             .Select(s => new SupplierRow(s.Id, s.Name, s.ContactPerson, s.Phone, s.Email, s.Address, s.TaxNo,
                 s.PaymentTermsDays, s.Notes, s.IsActive,
-                db.Purchases.Where(p => p.SupplierId == s.Id && p.Status == PurchaseStatus.Posted).Sum(p => (decimal?)p.Total) ?? 0m,
+                db.Purchases.Where(p => p.SupplierId == s.Id && p.Status == PurchaseStatus.Received).Sum(p => (decimal?)p.Total) ?? 0m,
                 db.SupplierPayments.Where(p => p.SupplierId == s.Id).Sum(p => (decimal?)p.Amount) ?? 0m,
-                db.Purchases.Where(p => p.SupplierId == s.Id && p.Status == PurchaseStatus.Posted).Max(p => (DateOnly?)p.InvoiceDate)))
+                db.Purchases.Where(p => p.SupplierId == s.Id && p.Status == PurchaseStatus.Received).Max(p => (DateOnly?)p.InvoiceDate)))
             .ToListAsync();
     }
 
@@ -150,7 +150,7 @@ public sealed class SupplierService
         if (supplier is null) return null;
 
         await using var db = _factory.Create();
-        var purch = db.Purchases.AsNoTracking().Where(p => p.SupplierId == supplierId && p.Status == PurchaseStatus.Posted);
+        var purch = db.Purchases.AsNoTracking().Where(p => p.SupplierId == supplierId && p.Status == PurchaseStatus.Received);
         var pays = db.SupplierPayments.AsNoTracking().Where(p => p.SupplierId == supplierId);
 
         decimal invSum = await purch.Where(p => p.InvoiceDate < from).SumAsync(p => (decimal?)p.Total) ?? 0m;
@@ -171,7 +171,7 @@ public sealed class SupplierService
         var merged = invRows.Select(p => (Date: p.Date, Kind: 0, p.Id, StatementKind.Purchase, Number: p.Number,
                 Ref: p.SupplierInvoiceNo, Debit: p.Total, Credit: 0m, Method: (SupplierPaymentMethod?)null))
             .Concat(payRows.Select(p => (Date: p.Date, Kind: 1, p.Id, StatementKind.Payment, Number: $"PAY-{p.Id:000000}",
-                Ref: p.Reference, Debit: 0m, Credit: p.Amount, (SupplierPaymentMethod?)p.Method)))
+                Ref: p.Reference, Debit: 0m, Credit: p.Amount, Method: (SupplierPaymentMethod?)p.Method)))
             .OrderBy(e => e.Date).ThenBy(e => e.Kind).ThenBy(e => e.Id);
 
         var rows = new List<StatementRow>();

@@ -9,6 +9,7 @@
  */
 using IxneMex.Application.Abstractions;
 using IxneMex.Application.Security;
+using IxneMex.Domain.Expenses;
 using IxneMex.Domain.Inventory;
 using IxneMex.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
@@ -31,13 +32,13 @@ public sealed class ReportService
     public const int MaxDays = 400;
 
     /// <summary>
-    /// All adjustments (Losses) — shortage, expiry, spoilage, correction, and found stock. Found
-    /// stock is an adjustment *in* (a find/recount).
+    /// All losses — damaged, consumed internally, written off, returned damaged, and count
+    /// differences. A count difference can be *in* (found stock).
     /// </summary>
     private static readonly MovementType[] LossTypes =
     {
-        MovementType.Adjustment, MovementType.Expiry, MovementType.Spoilage,
-        MovementType.StocktakeCorrection, MovementType.ReturnAdjust,
+        MovementType.Damaged, MovementType.ConsumedInternally, MovementType.WriteOff,
+        MovementType.Damage, MovementType.Count,
     };
 
     public ReportService(IAppDbContextFactory factory, ISessionContext session)
@@ -51,16 +52,16 @@ public sealed class ReportService
         => day.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local).ToUniversalTime();
 
     /// <summary>The sales / returns / profit report for [from..to] (local days).</summary>
-    public async Task<SalesReport> BuildAsync(DateOnly from, DateOnly to)
+    public async Task<SalesReport?> BuildAsync(DateOnly from, DateOnly to)
     {
         // Both ends are inclusive local days, so from equal to to is a valid one-day report.
         if (to < from)
-            throw new UserException("InvalidRange");
+            return null;
         if (to.DayNumber - from.DayNumber > MaxDays)
-            throw new UserException("RangeTooLong");
+            return null;
         // fromUtc is the UTC instant of local midnight at the start of from, and toUtc is local
-        // midnight of the day after to. Every query below keeps BusinessDayUtc >= fromUtc and <
-        // toUtc, so the last day is counted in full and nothing is counted twice.
+        // midnight of the day after to. Every query below keeps AtUtc >= fromUtc and < toUtc (expenses:
+        // SpentOn in from..to), so the last day is counted in full and nothing is counted twice.
         var fromUtc = UtcStart(from);
         var toUtc = UtcStart(to.AddDays(1));
         // All queries share this one context and are awaited one after another, because an EF Core
@@ -69,29 +70,28 @@ public sealed class ReportService
 
         // ── sales (non-void).
         var salesQ = db.Sales.AsNoTracking()
-            .Where(x => x.Status == SaleStatus.Completed && x.BusinessDayUtc >= fromUtc
-                && x.BusinessDayUtc < toUtc);
-        // Line cost is computed in the database as quantity times base units per selling unit
-        // times the snapshot cost. Several UTC keys can map to the same local date; perDay merges
-        // them.
+            .Where(x => x.Status == SaleStatus.Completed && x.AtUtc >= fromUtc
+                && x.AtUtc < toUtc);
+        // Cost is each sale's stored CostTotal (base quantity times unit cost over its lines).
+        // Several UTC keys can map to the same local date; perDay merges them.
         var headers = await salesQ
-            .GroupBy(x => x.BusinessDayUtc)
+            .GroupBy(x => x.AtUtc)
             .Select(g => new
             {
                 Day = g.Key,
                 Count = g.Count(),
-                Sub = g.Sum(x => x.SubTotal),
-                Disc = g.Sum(x => x.Discount),
-                Tax = g.Sum(x => x.TaxAmount),
+                Sub = g.Sum(x => x.Subtotal),
+                Disc = g.Sum(x => x.LineDiscounts + x.InvoiceDiscount),
+                Tax = g.Sum(x => x.Tax + x.TaxIncluded),
                 Total = g.Sum(x => x.Total),
-                Cost = g.Sum(x => x.Lines.Sum(l => l.Qty * l.SellingUnit.BaseQty * l.UnitCostSnapshot)),
+                Cost = g.Sum(x => x.CostTotal),
             })
             .ToListAsync();
 
         // ── returns in range.
-        var returns = await db.SaleReturns.AsNoTracking()
-            .Where(x => x.BusinessDayUtc >= fromUtc && x.BusinessDayUtc < toUtc)
-            .Select(x => new { x.Id, x.BusinessDayUtc, x.Total, x.RefundMethod, CashierName = x.Cashier!.DisplayName })
+        var returns = await db.Returns.AsNoTracking()
+            .Where(x => x.AtUtc >= fromUtc && x.AtUtc < toUtc)
+            .Select(x => new { x.Id, x.AtUtc, x.Total, x.RefundMethod, x.CashierName })
             .ToListAsync();
         // The ids become an IN list for the return-line query; with no returns in range no lines
         // match.
@@ -102,19 +102,19 @@ public sealed class ReportService
             .Select(l => new
             {
                 l.ProductId,
-                Qty = l.Qty * l.SellingUnit.BaseQty,
-                ExTax = l.SubTotal - l.TaxAmount,
-                Tax = l.TaxAmount,
-                Cost = l.Qty * l.SellingUnit.BaseQty * l.UnitCostSnapshot,
+                Qty = l.BaseQty,
+                ExTax = l.Total - l.Tax,
+                l.Tax,
+                Cost = l.BaseQty * l.UnitCost,
                 l.TaxPercent,
             })
             .ToListAsync();
         // Each return line pulls the tax and total of its original sale line, so the refunded tax
         // can be prorated below.
-        var returnLines = await db.SaleReturnLines.AsNoTracking()
+        var returnLines = await db.ReturnLines.AsNoTracking()
             .Where(l => returnIds.Contains(l.ReturnId))
-            .Select(l => new { l.ReturnId, l.ProductId, l.TaxPercent, BaseQty = l.Qty * l.SellingUnit.BaseQty, l.Condition,
-                l.Amount, Tax = l.SaleLine!.TaxAmount, Total = l.SaleLine.Total, UnitCost = l.UnitCostSnapshot })
+            .Join(db.SaleLines, l => l.SaleLineId, s => s.Id, (l, s) => new { l.ReturnId, l.ProductId, s.TaxPercent, l.BaseQty, l.Condition,
+                l.Amount, s.Tax, s.Total, s.UnitCost })
             .ToListAsync();
 
         // The cost the business gave back on a return: 0 when the goods were damaged (not resold),
@@ -134,15 +134,15 @@ public sealed class ReportService
 
         // ── expenses by category.
         var expenses = await db.Expenses.AsNoTracking()
-            .Where(x => !x.IsVoided && x.BusinessDayUtc >= fromUtc && x.BusinessDayUtc < toUtc)
+            .Where(x => x.Status != ExpenseStatus.Cancelled && x.SpentOn >= from && x.SpentOn <= to)
             .GroupBy(x => x.CategoryId).Select(g => new { CategoryId = g.Key, Count = g.Count(), Amount = g.Sum(x => x.Amount) }).ToListAsync();
         // All expense categories are loaded, and the rows look up names by id.
         var expenseCats = await db.ExpenseCategories.AsNoTracking().ToDictionaryAsync(c => c.Id);
 
         // ── stock losses in range, valued at the cost snapshot of each movement.
         var losses = await db.StockMovements.AsNoTracking()
-            .Where(m => LossTypes.Contains(m.Type) && m.BusinessDayUtc >= fromUtc && m.BusinessDayUtc < toUtc)
-            .SumAsync(m => (decimal?)(-m.Qty * m.UnitCostSnapshot)) ?? 0m;
+            .Where(m => LossTypes.Contains(m.Type) && m.AtUtc >= fromUtc && m.AtUtc < toUtc)
+            .SumAsync(m => (decimal?)(-m.Qty * m.UnitCost)) ?? 0m;
 
         // Product info for every id on either side of the range, one query (distinct, small).
         var productIds = saleLines.Select(l => l.ProductId).Concat(returnAugmented.Select(l => l.ProductId))
@@ -207,7 +207,7 @@ public sealed class ReportService
         // day with only returns still gets a row.
         foreach (var r in returns)
         {
-            var day = LocalDay(r.BusinessDayUtc);
+            var day = LocalDay(r.AtUtc);
             var back = returnAugmented.Where(x => x.ReturnId == r.Id).ToList();
             perDay.TryGetValue(day, out var d);
             perDay[day] = (d.Count, d.Sales, d.Returns + r.Total, d.Profit - (back.Sum(x => x.ExTax) - back.Sum(x => x.Cost)));
@@ -216,8 +216,8 @@ public sealed class ReportService
         var dayRows = perDay.Select(kv => new DayRow(kv.Key, kv.Value.Count, kv.Value.Sales, kv.Value.Returns, R(kv.Value.Profit))).ToList();
 
         // ── payment split: gross by sale payment, refunds by refund method.
-        var payments = await salesQ.GroupBy(x => x.PaymentMethod)
-            .Select(g => new { Method = g.Key, Count = g.Count(), Amount = g.Sum(x => x.Total) }).ToListAsync();
+        var payments = await salesQ.SelectMany(x => x.Payments).GroupBy(x => x.Method)
+            .Select(g => new { Method = g.Key, Count = g.Count(), Amount = g.Sum(x => x.Amount) }).ToListAsync();
         // Methods are the union of sale payment and refund methods, so a method used only for
         // refunds appears with zero count and amount.
         var pays = payments.Select(p => p.Method).Concat(returns.Select(r => r.RefundMethod)).Distinct().OrderBy(m => m)
@@ -227,7 +227,7 @@ public sealed class ReportService
                 returns.Where(r => r.RefundMethod == m).Sum(r => r.Total))).ToList();
 
         // ── per cashier: sales + their logged-invoice returns.
-        var cashierSales = await salesQ.GroupBy(x => x.Cashier!.DisplayName)
+        var cashierSales = await salesQ.GroupBy(x => x.CashierName)
             .Select(g => new { Name = g.Key, Count = g.Count(), Total = g.Sum(x => x.Total) }).ToListAsync();
         // Returns are counted under the cashier who logged the return, and that cashier's name
         // joins the list even without sales.
@@ -263,12 +263,11 @@ public sealed class ReportService
         // Losses sum -Qty times the snapshot cost over the loss movement types. Stock going out,
         // for example Qty -5 at cost 2, adds 10, and found stock with positive Qty lowers the
         // total. With no movements the null sum becomes 0.
-        var profit = revenue - cost - expensesTotal - losses;
-        return new SalesReport(from, to, saleCount, subTotal, discount, salesTax, salesTotal,
-            returns.Count, returnsTotal, returnsTax, revenue, cost, expensesCount, expensesTotal, R(losses), R(profit),
-            dayRows, pays, cashiers, categoryRows,
+        return new SalesReport(from, to, new ReportSummary(saleCount, subTotal, discount, salesTotal, salesTax,
+            returns.Count, returnsTotal, returnsTax, revenue, cost, R(losses), expensesTotal, expensesCount),
+            dayRows, pays, categoryRows,
             rows.OrderByDescending(p => p.Revenue).ThenBy(p => p.Sku).ToList(),
-            taxRows, expenseRows, conditionRows);
+            cashiers, taxRows, conditionRows, expenseRows);
     }
 
     /// <summary>

@@ -1,7 +1,3 @@
-using System.Runtime.CompilerServices;
-using IxneMex.Application.Tax.Services;
-using IxneMex.Domain;
-
 namespace IxneMex.Application.Reports;
 
 /// <summary>The sales report, assembled from the raw first-stage rows.</summary>

@@ -79,6 +79,40 @@ public sealed class Cart
         return decimal.Round(qty, 3) != qty ? "err.cart.qty" : null;
     }
 
+    /// <summary>
+    /// Adds a found item: a scale label brings its own quantity (times the multiplier), and a plain
+    /// repeat of an unchanged line without a serial raises that line's quantity instead of adding one.
+    /// </summary>
+    public Result<CartLine> Add(LookupResult hit, decimal qty, string? serial)
+    {
+        if (hit.Status != LookupStatus.Found || hit.Item is not { } item) return Result<CartLine>.Fail("err.notFound");
+        var fromScale = hit.Qty is not null;
+        if (hit.Qty is { } portion) qty *= portion;
+        var code = hit.Code ?? item.Sku;
+        var unit = hit.UnitCode ?? item.UnitCode;
+        var same = serial is null && !fromScale
+            ? _lines.FirstOrDefault(l => l.Item == item && l.Code == code && l.UnitCode == unit && l.Factor == hit.Factor
+                && l.Serial is null && !l.FromScale && l.ListPrice == hit.UnitPrice && !l.PriceChanged)
+            : null;
+        if (same is not null)
+        {
+            var step = SetQty(same, same.Qty + qty);
+            return step.Ok ? Result<CartLine>.Success(same) : Result<CartLine>.Fail(step.ErrorKey!);
+        }
+        var err = CheckQty(qty, item.AllowsDecimal && hit.Factor == 1m);
+        if (err is not null) return Result<CartLine>.Fail(err);
+        var line = new CartLine(item, code, unit, hit.Factor, hit.UnitPrice, qty, serial, fromScale);
+        _lines.Add(line);
+        Recalculate();
+        return Result<CartLine>.Success(line);
+    }
+
+    /// <summary>A discount on a line, or with no line on the whole invoice, as an amount or a percentage.</summary>
+    public Result Discount(CartLine? line, decimal value, bool percent)
+        => line is null
+            ? percent ? SetInvoiceDiscountPercent(value) : SetInvoiceDiscount(value)
+            : percent ? SetLineDiscountPercent(line, value) : SetLineDiscount(line, value);
+
     public Result SetQty(CartLine line, decimal qty)
     {
         if (!_lines.Contains(line)) return Result.Fail("err.notFound");

@@ -15,7 +15,7 @@ public sealed class CartLine
     public Guid Id { get; } = Guid.NewGuid();
 
     internal CartLine(PosItem item, string code, string unitCode, decimal factor,
-        decimal unitPrice, decimal qty, string serial, bool fromScale)
+        decimal unitPrice, decimal qty, string? serial, bool fromScale)
     {
         Item = item;
         Code = code;
@@ -38,7 +38,7 @@ public sealed class CartLine
     public decimal UnitPrice { get; internal set; }
     public decimal ListPrice { get; }
     public decimal Discount { get; internal set; }
-    public string Serial { get; }
+    public string? Serial { get; }
     public bool FromScale { get; }
 
     // ---- totals, filled by PricingEngine ----

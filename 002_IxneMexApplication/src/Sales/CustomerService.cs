@@ -14,17 +14,6 @@ using IxneMex.Domain.Sales;
 
 namespace IxneMex.Application.Sales;
 
-/// <summary>Customers with per-customer completed-sale totals.</summary>
-public sealed record CustomerRow(
-    int Id,
-    string Name,
-    string? Phone,
-    string? ShareholderNo,
-    string? Notes,
-    bool IsActive,
-    int SaleCount,
-    decimal TotalSpent);
-
 /// <summary>
 /// Customer save + search. Saving requires <c>pos.sell</c>.
 /// </summary>

@@ -105,7 +105,7 @@ public sealed class PosCatalog
             PosItem ToItem(ProductVariant? v) => new(
                 ProductId: p.Id, VariantId: v?.Id,
                 NameAr: p.NameAr, NameEn: p.NameEn,
-                Sku: v?.Sku ?? p.Sku, UnitCode: p.Unit.Code, UnitAllowsDecimal: p.Unit.AllowsDecimal,
+                Sku: v?.Sku ?? p.Sku, UnitCode: p.Unit.Code, AllowsDecimal: p.Unit.AllowsDecimal,
                 Price: v?.Price ?? p.Price,
                 TaxPercent: tax?.Percent ?? 0, TaxInclusive: tax?.IsInclusive ?? false,
                 Tracking: p.Tracking, IsWeighed: p.IsWeighed, Plu: p.Plu,
@@ -138,7 +138,7 @@ public sealed class PosCatalog
         var products = await db.Products.Select(p => p.RowVersion).ToListAsync();
         // The highest row version is chosen byte by byte through RowVersionComparer, and 0 stands
         // in when there are no products.
-        var maxVersion = products.Count == 0 ? "0" : Convert.ToHexString(products.Max(rv => rv, new RowVersionComparer()));
+        var maxVersion = products.Count == 0 ? "0" : Convert.ToHexString(products.Max(new RowVersionComparer())!);
         var barcodes = await db.ProductBarcodes.CountAsync();
         // The highest barcode id catches a delete plus an add, which leaves the count unchanged
         // but raises the max id.

@@ -209,7 +209,7 @@ public sealed class ReturnService
                 switch (rl.Condition)
                 {
                     case ReturnCondition.Good:
-                        serial.Status = SerialStatus.Available;
+                        serial.Status = SerialStatus.InStock;
                         await _ledger.PostAsync(db, product.Id, line.VariantId, null, serial.Id, 1, MovementType.Return,
                             line.UnitCost, rl.Reason, number, false);
                         return true;

@@ -163,7 +163,7 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
                     // A credit is the exchange leg: it must name an unused credit return of exactly this amount,
                     // which is then tied to this sale.
                     var credit = await db.Returns.FirstOrDefaultAsync(r => r.Number == pay.Reference
-                        && r.Kind == ReturnKind.Credit && r.ExchangeSaleId == null)
+                        && r.Kind == ReturnKind.Exchange && r.ExchangeSaleId == null)
                         ?? throw new StockRuleException("err.return.creditGone");
                     // Only an exact match is accepted; a credit cannot be part-used here.
                     if (credit.Total != pay.Amount)

@@ -43,7 +43,7 @@ public static class ScaleLabel
 
         // For example, a value of 01250 gives 1.25. That is 1.25 kg in weight mode, or a price of
         // 1.25 otherwise, and the unused field stays null.
-        reading = settings.ScaleMode == ScaleLabelMode.Weight
+        reading = settings.ScaleMode == ScaleMode.Weight
             ? new ScaleReading(plu, value / 1000m, null)
             : new ScaleReading(plu, null, value / 1000m);
         return true;

@@ -11,18 +11,18 @@ namespace IxneMex.Application.Security;
 /// </summary>
 public interface ISessionContext
 {
-    SignedInUser User { get; }
+    SignedInUser? User { get; }
 
     /// <summary>This machine's code, as the register knows it.</summary>
-    string TerminalCode { get; }
+    string? TerminalCode { get; }
 
     bool Has(string permission);
     void SignIn(SignedInUser user);
     void SignOut();
 
     /// <summary>Tells the context which register this machine is.</summary>
-    void SetTerminal(string code);
+    void SetTerminal(string? code);
 
     /// <summary>Raised whenever the signed-in user or the terminal changes.</summary>
-    event EventHandler Changed;
+    event EventHandler? Changed;
 }

@@ -21,6 +21,14 @@ public sealed record RoleInput(
     string? NameEn,
     IReadOnlyCollection<string> Permissions);
 
+/// <summary>A role with its user count and permission keys, as the roles screen lists it.</summary>
+public sealed record RoleDetail(
+    int Id, string Code, string NameAr, string NameEn, bool IsSystem, int Users, IReadOnlyList<string> Permissions)
+{
+    /// <summary>The Administrator role always holds every permission; RoleService refuses to change it.</summary>
+    public bool IsLocked => Code == "Administrator";
+}
+
 public sealed class RoleService
 {
     /// <summary>Permission keys grouped for the roles screen.</summary>
