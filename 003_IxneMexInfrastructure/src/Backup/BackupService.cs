@@ -378,6 +378,61 @@ public sealed partial class BackupService
     // Backup
     // ------------------------------------------------------------------
 
+    /// <summary>
+    /// Takes a backup into the backup folder and, when one is set, a copy into the second folder.
+    /// Needs no signed-in user: the daily timer and the console run call it before any login. On
+    /// success Value is the new file's path; on failure it is the detail, when there is one.
+    /// </summary>
+    public async Task<Result<string>> BackupAsync(BackupKind kind = BackupKind.ManualBackup, CancellationToken ct = default)
+    {
+        var sw = Stopwatch.StartNew();
+        string? raw = null;
+        try
+        {
+            // SQL Server writes the raw backup into this machine's work folder, so only the host
+            // can take one.
+            if (!string.Equals(await ServerMachineAsync(), Environment.MachineName,
+                StringComparison.OrdinalIgnoreCase))
+                return await FailAsync(kind, "err.backup.notServer", null, sw);
+            // The key file kept here must still match the database's hash, or the backup could not
+            // be opened with the password everyone knows.
+            var password = PasswordHere();
+            if (password is null || !await PasswordMatchesAsync(password))
+                return await FailAsync(kind, "err.backup.password", null, sw);
+
+            var settings = await GetSettingsAsync();
+            raw = await RawBackupAsync(ct);
+            var now = _clock.UtcNow;
+            // UTC in the name, so the names sort by time as Prune expects; a safety backup is marked
+            // so that Prune never deletes it.
+            var name = $"MELVATRO-{now:yyyyMMdd-HHmmss}{(kind == BackupKind.Safety ? "-BeforeRestore" : "")}{BackupFile.Extension}";
+            Directory.CreateDirectory(settings.Folder);
+            var file = Path.Combine(settings.Folder, name);
+            // EncryptAsync fills in the version, size, hash, salt, rounds, chunk size and nonce.
+            var info = new BackupHeader(1, now, await StoreNameAsync(), DatabaseName, AppVersion,
+                kind.ToString(), Environment.MachineName, 0, "", "", 0, 0, "");
+            await using (var plain = File.OpenRead(raw))
+            await using (var output = File.Create(file))
+                await BackupFile.EncryptAsync(plain, output, password, info, ct);
+
+            if (!string.IsNullOrEmpty(settings.Folder2))
+            {
+                Directory.CreateDirectory(settings.Folder2);
+                File.Copy(file, Path.Combine(settings.Folder2, name), overwrite: true);
+                Prune(settings.Folder2, settings.Keep);
+            }
+            Prune(settings.Folder, settings.Keep);
+            await LogAsync(kind, file, new FileInfo(file).Length, sw, true, null);
+            return Result<string>.Success(file);
+        }
+        catch (Exception ex) when (ex is SqlException or IOException or UnauthorizedAccessException)
+        {
+            return await FailAsync(kind, "err.backup.failed", ex.Message, sw);
+        }
+        // The plain .bak never outlives the call, whatever happened.
+        finally { if (raw is not null) File.Delete(raw); }
+    }
+
     /// <summary>The application version, in three parts.</summary>
     private static string AppVersion => typeof(BackupService).Assembly.GetName()
         .Version?.ToString(3) ?? "";
