@@ -39,7 +39,7 @@ public sealed class CustomerService
     /// <summary>
     /// Search by name / phone / shareholder no. Empty <paramref name="text"/> returns everyone (capped).
     /// </summary>
-    public async Task<IReadOnlyList<CustomerRow>> SearchAsync(string? text, bool activeOnly = false, int take = 200)
+    public async Task<IReadOnlyList<CustomerRow>> SearchAsync(string? text, bool activeOnly = false, int limit = 200)
     {
         await using var db = _factory.Create();
         var q = db.Customers.AsNoTracking();
@@ -56,7 +56,7 @@ public sealed class CustomerService
 
         // Ordering comes before Take, so the cap keeps the first names alphabetically. Casting to
         // decimal? lets a customer with no completed sales sum to null, which becomes 0.
-        return await q.OrderBy(c => c.Name).Take(take)
+        return await q.OrderBy(c => c.Name).Take(limit)
             .Select(c => new CustomerRow(
                 c.Id, c.Name, c.Phone, c.ShareholderNo, c.Notes, c.IsActive,
                 db.Sales.Count(s => s.CustomerId == c.Id && s.Status == SaleStatus.Completed),

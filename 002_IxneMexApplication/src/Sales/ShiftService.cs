@@ -108,10 +108,10 @@ public sealed class ShiftService
         // Başkasının oturum finansını görmek için yetki gerekli (oturum açanın kendisi veya yetkili).
         if (shift.UserId != session.User?.Id && !session.Has("shift.manage") && !session.Has("reports.view")) return null;
 
-        // Returned sales still count, because their refunds are subtracted separately from the
-        // return rows below.
+        // Returned and voided sales still count, because their refunds are subtracted separately
+        // from the return rows below.
         var sales = db.Sales.AsNoTracking()
-            .Where(x => x.ShiftId == shiftId && (x.Status == SaleStatus.Completed || x.Status == SaleStatus.Returned));
+            .Where(x => x.ShiftId == shiftId);
         var salesCount = await sales.CountAsync();
         var grossSales = await sales.SumAsync(x => (decimal?)x.Total) ?? 0m;
 
@@ -153,7 +153,7 @@ public sealed class ShiftService
 
     /// <summary>Oturumu kapat — sayılan nakit fiziksel sayım (kasada sayılan miktarı gir), sistem beklenen
     /// hesaplanır; farkı (±) kaydet. Yalnızca açan/yetkili kapatabilir.</summary>
-    public async Task<Result<ShiftSummary>> CloseAsync(int shiftId, decimal countedCash, string? note)
+    public async Task<Result<ShiftSummary>> CloseAsync(int shiftId, decimal countedCash, string? note = null)
     {
         // The counted-cash ceiling is 1,000,000, ten times the opening-float limit.
         if (countedCash < 0 || countedCash > 1_000_000) return Result<ShiftSummary>.Fail("err.shift.counted");
