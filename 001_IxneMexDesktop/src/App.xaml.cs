@@ -29,7 +29,6 @@ using IxneMex.Application.Expenses;
 using IxneMex.Application.Reports;
 using IxneMex.Desktop.Printing;
 using IxneMex.Application.Purchasing;
-using IxneMex.Infrastructure.Hardware;
 
 namespace IxneMex.Desktop;
 
@@ -113,7 +112,7 @@ public partial class App
             // Not being due counts as success: 0 is returned and no backup is made.
             if (!await backups.IsDailyDueAsync()) return 0;
 
-            var res = await backups.BackupAsync(Domain.Platform.BackupKind.ManualBackup);
+            var res = await backups.BackupAsync(Domain.Platform.BackupKind.Daily);
             // A failed result is logged with its error key and value, so a failure leaves a trace
             // in the log even though no window is shown.
             if (!res.Ok) WriteLog(new InvalidOperationException($"scheduled backup: {res.ErrorKey} {res.Value}"));

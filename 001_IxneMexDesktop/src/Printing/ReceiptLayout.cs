@@ -161,9 +161,9 @@ public static class ReceiptLayout
         b.Rule(true);
 
         // A credit note and a refund share this row and differ only in the label key.
-        b.Pair(Loc.T(r.Kind == ReturnKind.CreditNote ? "ret.creditTotal" : "ret.refundTotal") + "  (" + (arabic ? cur.SymbolAr : cur.SymbolEn) + ")", Money(r.Total, cur), 32, true);
+        b.Pair(Loc.T(r.Kind == ReturnKind.Exchange ? "ret.creditTotal" : "ret.refundTotal") + "  (" + (arabic ? cur.SymbolAr : cur.SymbolEn) + ")", Money(r.Total, cur), 32, true);
         b.Pair(Loc.T("ret.refundedBy"), Method(r.RefundMethod) + (r.RefundReference is { } rf ? "  (" + rf + ")" : ""), 22);
-        if (r.Kind == ReturnKind.CreditNote)
+        if (r.Kind == ReturnKind.Exchange)
             b.Center(Loc.F("ret.creditNote", r.Number), 20);
 
         // The 30-unit gap leaves room for a handwritten signature above the line.

@@ -34,6 +34,12 @@ public sealed partial class AdjustViewModel : ViewModelBase
     /// </summary>
     private int _searchTicket;
 
+    public AdjustViewModel(ProductService products, InventoryService inventory)
+    {
+        _products = products;
+        _inventory = inventory;
+    }
+
     [ObservableProperty]
     public partial string Search { get; set; }
 

@@ -7,6 +7,7 @@
  * text until it ends. A successful restore raises RestartRequested instead of reloading.
  */
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxneMex.Application;
@@ -155,7 +156,7 @@ public sealed partial class BackupViewModel : ViewModelBase
             Log.Add(new BackupLogItem(Format.Local(l.AtUtc), Loc.T($"bak.kind.{l.Kind}"), l.Machine,
                 l.UserName ?? Loc.T("bak.system"), l.Size > 0 ? Size(l.Size) : "",
                 l.Ok ? l.Error ?? Loc.T("bak.ok")
-                     : (Loc.T(l.Error ?? "err.backup.failed") is { } w && w.StartsWith('[') ? l.Error! : w),
+                     : (Loc.T(l.Error ?? "err.backup.failed") is var w && w.StartsWith('[') ? l.Error! : w),
                 l.Ok));
 
         RefreshDrives();

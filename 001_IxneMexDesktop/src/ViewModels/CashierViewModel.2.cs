@@ -54,7 +54,7 @@ public sealed partial class CashierViewModel : ObservableObject
     /// Holds default settings until InitAsync replaces it, which happens only after the catalogue
     /// has loaded and Sync has run. A receipt laid out before then would use the defaults.
     /// </summary>
-    private Application.Platform.StoreSettings _store = new();
+    private Application.Platform.StoreSettings _store = StoreSettings.Defaults;
     private readonly HardwareSettingsService _hardware;
 
     /// <summary>
@@ -277,7 +277,7 @@ public sealed partial class CashierViewModel : ObservableObject
         var ticket = ++_customerTicket;
         try
         {
-            var rows = await _customers.SearchAsync(CustomerSearch, activeOnly: true, limit: 30);
+            var rows = await _customers.SearchAsync(CustomerSearch, activeOnly: true, take: 30);
             if (ticket != _customerTicket) return;
             CustomerResults.Clear();
             // Detail joins the phone and the labelled shareholder number with "  ·  ", skipping a

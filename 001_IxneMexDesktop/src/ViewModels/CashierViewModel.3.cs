@@ -17,9 +17,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using IxneMex.Application.Catalog;
 using IxneMex.Application.Common;
-using IxneMex.Application.Permissions;
 using IxneMex.Application.Platform;
-using IxneMex.Application.Printing;
 using IxneMex.Application.Sales;
 using IxneMex.Application.Security;
 using IxneMex.Desktop.Controls;
@@ -28,7 +26,6 @@ using IxneMex.Desktop.Printing;
 using IxneMex.Domain.Catalog;
 using IxneMex.Domain.Sales;
 using IxneMex.Hardware;
-using IxneMex.Infrastructure.Authentication;
 using IxneMex.Infrastructure.Data;
 
 namespace IxneMex.Desktop.ViewModels;
@@ -60,7 +57,7 @@ public sealed partial class CashierViewModel : ObservableObject
         // an ordinary add.
         switch (hit.Status)
         {
-            case LookupStatus.Unknown:
+            case LookupStatus.NotFound:
                 // Nothing is stored on an unknown code; the message repeats the code that was read
                 // so the cashier can see a misread.
                 Fail(Loc.F("pos.unknown", code), Loc.T("pos.unknownHint"));
@@ -74,17 +71,17 @@ public sealed partial class CashierViewModel : ObservableObject
 
             case LookupStatus.NeedsWeight:
                 // A quantity typed before the scan is taken as the weight, and the hit is
-                // relabelled Ok so the cart treats it as an ordinary line. For example, typing
+                // relabelled Found so the cart treats it as an ordinary line. For example, typing
                 // 0.75 and then scanning a weighed item adds 0.75 at once.
                 if (qty is { } typed)
                 {
-                    AddToCart(hit with { Status = LookupStatus.Ok }, typed);
+                    AddToCart(hit with { Status = LookupStatus.Found }, typed);
                     return;
                 }
-                // Otherwise the hit is parked already marked Ok, and _pendingSerial false sends
+                // Otherwise the hit is parked already marked Found, and _pendingSerial false sends
                 // the next entry to the weight branch of CompletePendingAsync.
                 _pendingItem = hit.Item;
-                _pendingHit = hit with { Status = LookupStatus.Ok };
+                _pendingHit = hit with { Status = LookupStatus.Found };
                 _pendingSerial = false;
                 Show(BarState.Prompt, Name(hit.Item), Loc.T("pos.typeWeight"), $"{M(hit.UnitPrice)} / {hit.Item.UnitCode}");
                 return;
@@ -532,7 +529,7 @@ public sealed partial class CashierViewModel : ObservableObject
         QuickTiles.Clear();
         foreach (var item in _catalog.QuickItems())
             QuickTiles.Add(new QuickTile(item, Name(item), M(item.Price) + (item.IsWeighed ? " / " + item.UnitCode : ""),
-                item.CategoryColor ?? "#1F4FA8"));
+                item.CategoryColor ?? "#1F4FA8", null));
         // Images are loaded without awaiting, so the grid appears at once and pictures fill in
         // afterwards.
         LoadQuickImagesAsync();

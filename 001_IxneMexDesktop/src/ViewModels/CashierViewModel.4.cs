@@ -13,10 +13,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxneMex.Application.Catalog;
 using IxneMex.Application.Common;
-using IxneMex.Application.Hardware;
-using IxneMex.Desktop.Navigation;
 using IxneMex.Desktop.Localization;
-using IxneMex.Application.People;
 using IxneMex.Application.Platform;
 using IxneMex.Domain.Catalog;
 using IxneMex.Application.Backup;
@@ -185,7 +182,7 @@ public sealed partial class CashierViewModel : ObservableObject
             RefundMethod = RefundChoices[0].Value;
 
             // A voided sale is still loaded and shown, but with an error message.
-            if (sale.Status == SaleStatus.Void)
+            if (sale.Status == SaleStatus.Voided)
                 ReturnError = Loc.T("err.return.voided");
             UpdateReturnTotal();
         }
@@ -302,7 +299,7 @@ public sealed partial class CashierViewModel : ObservableObject
                 // to the status hint.
                 var print = await PrintAsync(
                     Desktop.Printing.ReceiptLayout.ReturnReceipt(rc, _store, await HardwareAsync(), _currency),
-                    rc.Number, cash: rc.RefundMethod == PaymentMethod.Cash);
+                    rc.Number, kickDrawer: rc.RefundMethod == PaymentMethod.Cash);
                 if (k == IxneMex.Domain.Sales.ReturnKind.Exchange)
                 {
                     // The credit is held until it is spent in a sale or refunded. While it is

@@ -1,5 +1,5 @@
 /*
- * Holds the cashier screen's return and card-reader state as observable properties and reacts to
+ * Holds the cashier screen's only change hooks, which react to
  * typed text: change hooks rerun the product or customer search only while that panel is shown,
  * and copy the shareholder number onto the cart.
  */
@@ -12,20 +12,6 @@ namespace IxneMex.Desktop.ViewModels;
 /// invoice discount, returns, held sales, close-of-day and printing.</summary>
 public sealed partial class CashierViewModel : ObservableObject
 {
-    // ── Returns ───────────────────────────────────────────────────────────────────────────────────────────────
-    [ObservableProperty] private ReturnableSale? _returnSale;
-    [ObservableProperty] private string _returnTitle = "";
-    [ObservableProperty] private string _returnReason = "";
-    [ObservableProperty] private string _refundMethod = "";
-    [ObservableProperty] private string? _returnError;
-    [ObservableProperty] private string _returnTotal = "";
-    [ObservableProperty] private string _creditText = "";
-
-    // ── Approval + card reader ────────────────────────────────────────────────────────────────────────────────
-    [ObservableProperty] private ApprovalMode _approvalMode;
-    [ObservableProperty] private string _cardUid = "";
-    [ObservableProperty] private bool _cardRead;
-
     partial void OnCustomerSearchChanged(string value)
     {
         if (Panel == CashierPanel.Customer)

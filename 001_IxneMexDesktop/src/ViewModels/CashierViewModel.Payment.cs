@@ -158,7 +158,7 @@ private async Task PayEnterAsync()
     /// failed. A sale that cannot be printed still stands.
     /// </summary>
     private async Task<string> PrintAsync(
-        System.Windows.FrameworkElement page, string name, bool kickDrawer)
+        System.Windows.FrameworkElement page, string name, bool kickDrawer = false)
     {
         // A failed print is reported, not thrown; the sale already stands.
         var r = await _printer.PrintAsync(page, name, kickDrawer);

@@ -96,7 +96,7 @@ public void Backspace()
         if (!IsReady) return;
         // While a card PIN approval waits for the card, Enter reads the buffer as the card, not as
         // a product.
-        if (Panel == CashierPanel.Approval && ApprovalMode == ApprovalMode.CardPin && !CardRead)
+        if (Panel == CashierPanel.Approval && ApprovalMode == ApprovalMode.Card && !CardRead)
         {
             var scan = _buffer.Enter(Environment.TickCount64);
             Entry = "";

@@ -24,12 +24,6 @@ namespace IxneMex.Desktop.ViewModels;
 
 public sealed partial class CashierViewModel : ObservableObject
 {
-    private readonly ShiftService _shifts;
-    private readonly SaleService _sales;
-    private readonly CustomerService _customers;
-    private readonly ReceiptPrinter _printer;
-    private readonly HardwareSettingsService _hardware;
-    private StoreSettings _store;
     /// <summary>
     /// The last loaded shift, or null when none is open. Both the close commands and ShiftReady
     /// decide from it.
@@ -56,16 +50,8 @@ public sealed partial class CashierViewModel : ObservableObject
     private decimal _cardAmount;
     [ObservableProperty] private string? _customerError;
     [ObservableProperty] private string? _closeError;
-    private int _customerTicket;
 
     // ── Catalog / search / hold / quick keys ───────────────────────────
-    private readonly PosCatalog _catalog;
-    private readonly HeldSaleService _held;
-    private readonly ApprovalService _approvals;
-    private readonly ISessionContext _session;
-    private readonly AuditService _audit;
-    private readonly InventoryService _inventory;
-    private readonly ProductService _products;
     private PosItem? _pendingItem;
     private LookupResult? _pendingHit;
     private decimal? _pendingQty;
@@ -83,8 +69,6 @@ public sealed partial class CashierViewModel : ObservableObject
 
     // ── Connectivity / offline sales ───────────────────────────────────
     [ObservableProperty] private bool _isReady;
-    private SaleOutbox _outbox = null!;
-    private OutboxSync _outboxSync = null!;
     [ObservableProperty] private bool _isOffline;
 
     // ── Exchange credit: a refund owed to the customer. While it's pending,
@@ -182,7 +166,7 @@ public sealed partial class CashierViewModel : ObservableObject
             _shift = opened.Value;
             ShiftText = Loc.F("shift.label", _shift.Id, _shift.UserName);
             Panel = CashierPanel.None;
-            Show(BarState.Ok, Loc.F("shift.openedOk", _shift.Id), Loc.F("shift.float", M(opening)));
+            Show(BarState.Ok, Loc.F("shift.openedOk", _shift.Id), Loc.F("shift.float", M(opening)), "");
         }
         catch (Exception ex) { App.WriteLog(ex); FailKey("err.unexpected"); }
     }
@@ -246,7 +230,7 @@ public sealed partial class CashierViewModel : ObservableObject
         }
         try
         {
-            var closed = await _shifts.CloseAsync(_shift.Id, counted);
+            var closed = await _shifts.CloseAsync(_shift.Id, counted, null);
             if (!closed.Ok) { CloseError = Loc.T(closed.ErrorKey!); return; }
             var summary = closed.Value;
             // Printing happens before _shift is cleared. Its result text is appended to the bar

@@ -5,6 +5,7 @@
  * error and stops there, so settings are saved only for a database that was prepared. When every
  * step succeeds, the host learns of it through the Connected event.
  */
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxneMex.Desktop.Controls;

@@ -103,7 +103,7 @@ public sealed partial class CountSheetViewModel : ViewModelBase
         _count = count;
         // This must be set before the lines are built, because it decides whether each line gets a
         // save callback.
-        IsOpen = count.Status == CountStatus.Open;
+        IsOpen = count.Status == CountStatus.Draft;
         Title = Loc.T("count.title") + "  " + count.Number;
         Subtitle = Loc.T($"count.status.{count.Status}") + "  ·  " + Format.Local(count.CreatedAtUtc) + "  ·  " +
             count.CreatedBy + (string.IsNullOrEmpty(count.Note) ? "" : "  ·  " + count.Note);

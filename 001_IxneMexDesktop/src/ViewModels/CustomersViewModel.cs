@@ -46,7 +46,7 @@ public sealed partial class CustomersViewModel : ViewModelBase
         // no longer matches and these older results are dropped, so fast typing never shows stale
         // rows.
         var ticket = ++_ticket;
-        var rows = await _customers.SearchAsync(Search, includeInactive: false, 200);
+        var rows = await _customers.SearchAsync(Search, take: 200);
         if (ticket != _ticket) return;
 
         // Clearing Items drops the selection, so it is remembered by Id and restored only if that

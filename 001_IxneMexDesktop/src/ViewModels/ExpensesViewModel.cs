@@ -117,7 +117,7 @@ public sealed partial class ExpensesViewModel : ViewModelBase
                 Num.Money(r.Amount),
                 cancelled ? Loc.T("exp.cancelled") : "", cancelled));
         }
-        var active = rows.Where(r => r.Status == ExpenseStatus.Active).ToList();
+        var active = rows.Where(r => r.Status == ExpenseStatus.Finalized).ToList();
         // Only active rows are counted and summed; the last argument counts every other row.
         // Example: 5 rows with 4 active totalling 300 give 4, Money(300) and 1.
         Summary = Loc.F("exp.summary", active.Count, Num.Money(active.Sum(r => r.Amount)),
@@ -251,7 +251,7 @@ public sealed partial class ExpensesViewModel : ViewModelBase
     {
         // Each returned row goes into the filter and the manager list, and only active ones go
         // into the form choices.
-        var rows = await _expenses.CategoriesAsync(includeInactive: false);
+        var rows = await _expenses.CategoriesAsync();
         // Captured before the rebuild so the value can be restored after the lists are cleared.
         var keepCategory = FilterCategory;
         CategoryFilter.Clear();

@@ -110,6 +110,6 @@ public sealed partial class HardwareViewModel : ViewModelBase
         Info = result.Ok ? Loc.T("pay.drawerOpened") :
             Loc.T(result.ErrorKey) + (result.Detail is null ? "" : $" ({result.Detail})");
         // The drawer opening is audited only after a successful kick.
-        if (result.Ok) await _service.AuditDrawerAsync("test from settings");
+        if (result.Ok) await _service.AuditDrawerAsync("test from settings", null);
     });
 }

@@ -10,7 +10,6 @@ using IxneMex.Application.Platform;
 using IxneMex.Application.Sales;
 using IxneMex.Desktop.Controls;
 using IxneMex.Desktop.Printing;
-using IxneMex.Desktop.State;
 using IxneMex.Domain.Common;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
@@ -88,7 +87,7 @@ public sealed partial class InvoicesViewModel : ViewModelBase
         var store = await _settings.GetStoreAsync();
         var hardware = await _hardware.GetAsync();
         var visual = ReceiptLayout.Receipt(_receipt, store, hardware, Currencies.Get(store.Currency));
-        Preview = ReceiptLayout.Render(visual).Pixels;
+        Preview = ReceiptLayout.Render(visual).Bitmap;
     }
 
     [RelayCommand]

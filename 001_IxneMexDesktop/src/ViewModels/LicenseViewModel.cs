@@ -113,7 +113,7 @@ public sealed partial class LicenseViewModel : ViewModelBase
         // days left, while an expired lifetime license or a missing license falls through to the
         // per-state hint. For example, Expired with Lifetime false uses "lic.daysLeft", but
         // Expired with no license uses "lic.hint.Expired".
-        StateDetail = ev.State is LicenseState.Active or LicenseState.GraceReadOnly or LicenseState.GraceTransaction
+        StateDetail = ev.State is LicenseState.Valid or LicenseState.Expiring or LicenseState.Grace
             ? Loc.F("lic.daysLeft", ev.DaysLeft)
             : (ev.State == LicenseState.Expired && ev.License is { Lifetime: false } ? Loc.F("lic.daysLeft", ev.DaysLeft) : Loc.T($"lic.hint.{ev.State}"));
 

@@ -9,8 +9,6 @@ using IxneMex.Application.Inventory;
 using IxneMex.Application.Reports;
 using IxneMex.Desktop.Controls;
 using IxneMex.Desktop.Localization;
-using IxneMex.Domain.Entities;
-using IxneMex.Domain.Enums;
 
 namespace IxneMex.Desktop.ViewModels;
 

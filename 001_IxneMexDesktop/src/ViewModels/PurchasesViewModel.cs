@@ -63,7 +63,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase
     {
         int ticket = ++_ticket;
         PurchaseStatus? st = Enum.TryParse<PurchaseStatus>(Status, out PurchaseStatus s) ? s : null;
-        IReadOnlyList<PurchaseRow> rows = await _purchases.ListAsync(status: st, search: Search);
+        IReadOnlyList<PurchaseRow> rows = await _purchases.ListAsync(status: st, text: Search);
         // A later load began during the await: typing two characters starts tickets 1 and 2, and
         // ticket 1 stops here.
         if (ticket != _ticket) return;

@@ -8,6 +8,7 @@
  * report; SaveCsvAsync writes it and then records an audit entry.
  */
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;

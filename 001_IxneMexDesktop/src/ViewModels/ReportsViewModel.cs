@@ -16,8 +16,3 @@ public sealed record ReportLine(
     string C5 = "",
     string C6 = "",
     string C7 = "");
-
-/// <summary>
-/// One day bar in the sales trend.
-/// </summary>
-public sealed record DayBar(string Label, string Value, double Height, bool Negative);

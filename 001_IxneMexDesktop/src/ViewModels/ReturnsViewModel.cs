@@ -120,9 +120,9 @@ public sealed partial class ReturnsViewModel : ViewModelBase
 
         StoreSettings store = await _settings.GetStoreAsync();
         HardwareSettings hardwareSettings = await _hardware.GetAsync();
-        Currency cur = Currencies.Get(store.Currency);
+        CurrencyInfo cur = Currencies.Get(store.Currency);
         Preview = ReceiptLayout.Render(
-            ReceiptLayout.ReturnReceipt(_receipt, store, hardwareSettings, cur)).Image;
+            ReceiptLayout.ReturnReceipt(_receipt, store, hardwareSettings, cur)).Bitmap;
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ public sealed partial class ReturnsViewModel : ViewModelBase
 
         StoreSettings store      = await _settings.GetStoreAsync();
         HardwareSettings hardware = await _hardware.GetAsync();
-        Currency cur             = Currencies.Get(store.Currency);
+        CurrencyInfo cur             = Currencies.Get(store.Currency);
 
         PrintOutcome outcome = await _printer.PrintAsync(
             ReceiptLayout.ReturnReceipt(_receipt, store, hardware, cur),

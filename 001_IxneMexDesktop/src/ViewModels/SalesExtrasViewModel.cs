@@ -28,9 +28,8 @@ public sealed partial class ReturnLineItem(ReturnableLine line, string name) : O
 
     [ObservableProperty] private string _qty = "";
     /// <summary>
-    /// Each new line starts on the first entry of ConsoleModels.Conditions, so that list must not
-    /// be empty.
+    /// Each new line starts on the first ReturnCondition, Good.
     /// </summary>
-    [ObservableProperty] private string _condition = ConsoleModels.Conditions[0];
+    [ObservableProperty] private string _condition = nameof(Domain.Sales.ReturnCondition.Good);
     [ObservableProperty] private string _reason = "";
 }

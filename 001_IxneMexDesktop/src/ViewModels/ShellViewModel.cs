@@ -262,14 +262,14 @@ public sealed partial class ShellViewModel : ViewModelBase
     private void ShowLicense(LicenseEvaluation e)
     {
         LicenseBad = !e.CanSell;
-        // Trial, ReadOnly and Locked texts include the remaining days, for example state Locked
-        // formats key "lic.banner.Locked" with DaysLeft; any other non-Ok state uses its name as a
+        // Trial, Expiring and Grace texts include the remaining days, for example state Grace
+        // formats key "lic.banner.Grace" with DaysLeft; any other non-Valid state uses its name as a
         // key without days.
         LicenseBanner = e.State switch
         {
-            LicenseState.Ok => null, // nothing to warn about
+            LicenseState.Valid => null, // nothing to warn about
             LicenseState.Trial => Loc.F("lic.banner.Trial", e.DaysLeft),
-            LicenseState.ReadOnly or LicenseState.Locked => Loc.F($"lic.banner.{e.State}", e.DaysLeft),
+            LicenseState.Expiring or LicenseState.Grace => Loc.F($"lic.banner.{e.State}", e.DaysLeft),
             _ => Loc.T($"lic.banner.{e.State}"),
         };
     }

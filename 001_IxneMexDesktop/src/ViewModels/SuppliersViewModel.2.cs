@@ -7,6 +7,7 @@
  * BuildCsv turns the already formatted statement rows into CSV text, which SaveCsv writes to disk.
  */
 using System.Collections.ObjectModel;
+using System.IO;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -177,7 +178,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         // A null PayDate falls back to today, and DateOnly drops the time part.
         var result = await _suppliers.PayAsync(new SupplierPaymentInput(
             id, DateOnly.FromDateTime(PayDate ?? DateTime.Today), amount,
-            Enum.Parse<SupplierPaymentMethod>(PayMethod), PayReference));
+            Enum.Parse<SupplierPaymentMethod>(PayMethod), PayReference, null));
 
         PayOk = result.Ok;
         PayMessage = result.Ok ? Loc.F("sup.paid", Num.Money(amount)) : Loc.T(result.ErrorKey!);

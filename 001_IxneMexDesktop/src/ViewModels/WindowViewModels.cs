@@ -9,11 +9,9 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxneMex.Application.Common;
-using IxneMex.Application.Interfaces;
 using IxneMex.Application.Sales;
 using IxneMex.Application.Security;
 using IxneMex.Desktop.Localization;
-using IxneMex.Desktop.Selling;
 
 namespace IxneMex.Desktop.ViewModels;
 
@@ -43,8 +41,8 @@ public sealed partial class RolesViewModel : ViewModelBase
     {
         _roles = roles;
         Groups = RoleService.Groups
-            .Select(g => new PermissionGroup(Loc.T($"perm.group.{g.Resource}"),
-                g.Codes.Select(c => new PermissionItem(c)).ToList()))
+            .Select(g => new PermissionGroup(Loc.T($"perm.group.{g.Group}"),
+                g.Keys.Select(c => new PermissionItem(c)).ToList()))
             .ToList();
         // Loading starts from the constructor without being awaited.
         RunAsync(LoadAsync);

@@ -40,7 +40,7 @@ public partial class CashierWindow : Window
         DataContext = _vm = vm;
         vm.Tick();
         _clock.Tick += (_, _) => vm.Tick();
-        _refresh.Tick += async (_, _) => { if (vm.Panel == CashierPanel.Sale) await vm.RefreshCatalogAsync(); };
+        _refresh.Tick += async (_, _) => { if (vm.Panel == CashierPanel.None) await vm.RefreshCatalogAsync(); };
         _outboxTimer.Tick += async (_, _) => await vm.SyncOutboxAsync();
         _outboxTimer.Start();
         _clock.Start();
@@ -69,7 +69,7 @@ public partial class CashierWindow : Window
         {
             // Returning focus to the window sends keys to OnKeyDown and OnTextInput instead of to
             // a leftover text box.
-            if (e.PropertyName == nameof(CashierViewModel.Panel) && vm.Panel == CashierPanel.Sale)
+            if (e.PropertyName == nameof(CashierViewModel.Panel) && vm.Panel == CashierPanel.None)
                 Keyboard.Focus(this);
             // Leaving the approval panel ends any pending card wait.
             if (e.PropertyName == nameof(CashierViewModel.Panel) && vm.Panel != CashierPanel.Approval)
