@@ -133,7 +133,7 @@ public class TillTests
         await shop.Shifts.OpenAsync(0);
         var customers = Customers(shop);
         Assert.True((await customers.SaveAsync(new CustomerInput(null, " Ali ", "9988 7766", "SH-7", null, true))).Ok);
-        var picked = Assert.Single(await customers.SearchAsync("9988", activeOnly: true, limit: 30));
+        var picked = Assert.Single(await customers.SearchAsync("9988", activeOnly: true, take: 30));
         var cart = Ring(await CatalogAsync(shop), ("TEA", 1));
         (cart.CustomerId, cart.ShareholderNo) = (picked.Id, picked.ShareholderNo);
 
