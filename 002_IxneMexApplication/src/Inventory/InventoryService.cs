@@ -68,6 +68,7 @@ public sealed class InventoryService
         var summary = "";
         return await StockLedger.RunAsync(_factory, async db =>
         {
+            var batchId = r.BatchId;
             // FirstAsync throws when the product id does not exist.
             var product = await db.Products.FirstAsync(p => p.Id == r.ProductId);
             if (r.VariantId is { } vid)
@@ -96,8 +97,9 @@ public sealed class InventoryService
                 var batch = await db.Batches.FirstOrDefaultAsync(b => b.ProductId == product.Id && b.BatchNo == no)
                     ?? new Batch { ProductId = product.Id, BatchNo = no, ExpiryDate = r.ExpiryDate };
                 // An existing batch is already tracked and left as is, while a new one is Detached
-                // and must be added so it is saved.
-                if (db.Batches.Entry(batch).State == Microsoft.EntityFrameworkCore.EntityState.Detached) db.Batches.Add(batch);
+                // and must be added and saved so that its Id can go on the movement.
+                if (db.Batches.Entry(batch).State == Microsoft.EntityFrameworkCore.EntityState.Detached) { db.Batches.Add(batch); await db.SaveChangesAsync(); }
+                batchId = batch.Id;
             }
 
             // تكلفة الوارد: الافتتاحي يحدّد التكلفة، وغيره لا يخالف تكلفة قائمة.
@@ -115,43 +117,39 @@ public sealed class InventoryService
                 // The serial path writes movements with no variant or batch, so it is refused for
                 // a request that carries a VariantId.
                 if (r.VariantId is not null) throw new StockRuleException("err.serial.notonvariant");
-                if (r.UnitCost is not { } scost) throw new StockRuleException("err.stock.unitcost");
+                // An inbound needs its unit cost; an issue goes out at the product's cost when none is given.
+                if ((IsIn(r.Type) ? r.UnitCost : r.UnitCost ?? product.Cost) is not { } scost) throw new StockRuleException("err.stock.unitcost");
                 // Each serial is one unit, so a quantity of 3 needs exactly three serials.
                 if (list.Count != (int)r.Qty) throw new StockRuleException("err.serial.countmismatch");
                 var distinct = list.Select(s => s.Trim()).Where(s => s.Length > 0).Distinct().ToList();
                 // Serials are trimmed and blanks and repeats dropped, so any loss means bad input:
                 // ["A", " A"] becomes ["A"], whose count 1 is not 2, and the request fails.
                 if (distinct.Count != list.Count || distinct.Any(s => s.Length > 60)) throw new StockRuleException("err.serial.invalid");
-                // Each serial movement carries the full signed request quantity: positive for
-                // incoming, negative for outgoing.
-                var qty = IsIn(r.Type) ? r.Qty : -r.Qty;
+                // Each serial movement moves one unit through the ledger: +1 incoming, -1 outgoing.
+                var qty = IsIn(r.Type) ? 1m : -1m;
                 foreach (var s in distinct)
                 {
+                    var sn = await db.SerialNumbers.FirstOrDefaultAsync(x => x.Serial == s);
                     if (IsIn(r.Type))
                     {
-                        var sn = await db.SerialNumbers.FirstOrDefaultAsync(x => x.Serial == s);
                         // An unknown serial is created in stock; a known one may come back only if
                         // it was Returned for this same product.
-                        if (sn is null) db.SerialNumbers.Add(new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialStatus.InStock });
+                        if (sn is null) db.SerialNumbers.Add(sn = new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialStatus.InStock });
                         else if (sn.Status != SerialStatus.Returned || sn.ProductId != product.Id)
                             throw new StockRuleException("err.serial.dup");
                         else sn.Status = SerialStatus.InStock;
                     }
                     else
                     {
-                        var sn = await db.SerialNumbers.FirstOrDefaultAsync(x => x.Serial == s);
                         // Issuing requires the serial to be currently InStock under this product,
                         // and it is then marked Consumed.
                         if (sn is null || sn.Status != SerialStatus.InStock || sn.ProductId != product.Id)
                             throw new StockRuleException("err.serial.notinstock");
                         sn.Status = SerialStatus.Consumed;
                     }
-                    db.StockMovements.Add(new StockMovement
-                    {
-                        ProductId = product.Id, BatchId = null, VariantId = null, SerialId = null,
-                        Qty = qty, Type = r.Type, UnitCost = scost,
-                        Reason = r.Reason?.Trim() ?? "", UserName = _session.User?.UserName ?? "",
-                    });
+                    // Saving gives a new serial its Id before the ledger posting refers to it.
+                    await db.SaveChangesAsync();
+                    await _ledger.PostAsync(db, product.Id, null, null, sn.Id, qty, r.Type, scost, r.Reason?.Trim() ?? "", null);
                 }
                 await db.SaveChangesAsync();
                 // With three serials, quantity 3 and cost 2.5, the summary reads "[3×3 @2.500]
@@ -162,14 +160,14 @@ public sealed class InventoryService
             {
                 // Passes the product, its variant or batch, the signed quantity and the request's
                 // unit cost (the product's cost when none is given) to the ledger before saving.
-                await _ledger.PostAsync(db, product.Id, r.VariantId, r.BatchId, null, IsIn(r.Type) ? r.Qty : -r.Qty, r.Type, r.UnitCost ?? product.Cost, r.Reason?.Trim() ?? "", null);
+                await _ledger.PostAsync(db, product.Id, r.VariantId, batchId, null, IsIn(r.Type) ? r.Qty : -r.Qty, r.Type, r.UnitCost ?? product.Cost, r.Reason?.Trim() ?? "", null);
                 await db.SaveChangesAsync();
                 summary = $"[{r.Qty:0.###}]  {product.NameAr} / {product.NameEn}  {r.Type}";
             }
 
-            // The audit entry is written inside the RunAsync callback, after the movement changes
-            // have been saved.
-            await _audit.WriteAsync("stock.adjust", nameof(Product), product.Id.ToString(), $"{summary}  {r.Reason?.Trim()}");
+            // The audit entry is added to the same context, so RunAsync commits it in one
+            // transaction with the movements.
+            _audit.Add(db, "stock.adjust", nameof(Product), product.Id.ToString(), $"{summary}  {r.Reason?.Trim()}");
         });
     }
 

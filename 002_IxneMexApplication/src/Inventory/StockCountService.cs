@@ -41,8 +41,9 @@ public sealed class StockCountService(IAppDbContextFactory factory, ISessionCont
         await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable);
 
-        // The chosen category and its direct subcategories.
-        var q = db.Products.Where(p => p.IsActive && p.TrackStock && p.Tracking != TrackingType.None);
+        // The chosen category and its direct subcategories. Serial products are left out: their
+        // stock is their serial numbers, which a count sheet does not list.
+        var q = db.Products.Where(p => p.IsActive && p.TrackStock && p.Tracking != TrackingType.Serial);
         if (categoryId != null)
         {
             var cat = categoryId.Value;

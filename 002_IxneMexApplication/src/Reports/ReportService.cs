@@ -32,13 +32,14 @@ public sealed class ReportService
     public const int MaxDays = 400;
 
     /// <summary>
-    /// All losses — damaged, consumed internally, written off, returned damaged, and count
-    /// differences. A count difference can be *in* (found stock).
+    /// All losses — damaged, consumed internally, written off, and count differences. A count
+    /// difference can be *in* (found stock). A return written off as damaged is not listed: its
+    /// cost is never restored below, so it already weighs on the cost of goods.
     /// </summary>
     private static readonly MovementType[] LossTypes =
     {
         MovementType.Damaged, MovementType.ConsumedInternally, MovementType.WriteOff,
-        MovementType.Damage, MovementType.Count,
+        MovementType.Count,
     };
 
     public ReportService(IAppDbContextFactory factory, ISessionContext session)
@@ -88,9 +89,9 @@ public sealed class ReportService
             })
             .ToListAsync();
 
-        // ── returns in range.
+        // ── returns in range; a void is left out, as its sale is already left out above.
         var returns = await db.Returns.AsNoTracking()
-            .Where(x => x.AtUtc >= fromUtc && x.AtUtc < toUtc)
+            .Where(x => x.Kind != ReturnKind.Void && x.AtUtc >= fromUtc && x.AtUtc < toUtc)
             .Select(x => new { x.Id, x.AtUtc, x.Total, x.RefundMethod, x.CashierName })
             .ToListAsync();
         // The ids become an IN list for the return-line query; with no returns in range no lines
