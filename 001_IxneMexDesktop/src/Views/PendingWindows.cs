@@ -9,9 +9,6 @@ using IxneMex.Desktop.ViewModels;
 namespace IxneMex.Desktop.Views;
 
 // issue 8: start-up windows
-public class ConnectionWindow : Window { public ConnectionWindow(ConnectionViewModel vm) => DataContext = vm; }
-public class LoginWindow : Window { public LoginWindow(LoginViewModel vm) => DataContext = vm; }
-public class AboutWindow : Window;
 
 // issue 9: the till
 public class CashierWindow : Window { public CashierWindow(CashierViewModel vm) => DataContext = vm; }
