@@ -15,9 +15,3 @@ public class AboutWindow : Window;
 
 // issue 9: the till
 public class CashierWindow : Window { public CashierWindow(CashierViewModel vm) => DataContext = vm; }
-
-// issue 10: back-office dialogs
-public class ProductEditorWindow : Window { public ProductEditorWindow(ProductEditorViewModel vm) => DataContext = vm; }
-public class AdjustWindow : Window { public AdjustWindow(AdjustViewModel vm) => DataContext = vm; }
-public class CountSheetWindow : Window { public CountSheetWindow(CountSheetViewModel vm) => DataContext = vm; }
-public class PurchaseEditorWindow : Window { public PurchaseEditorWindow(PurchaseEditorViewModel vm) => DataContext = vm; }
