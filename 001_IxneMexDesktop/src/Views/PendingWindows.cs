@@ -13,9 +13,6 @@ public class ConnectionWindow : Window { public ConnectionWindow(ConnectionViewM
 public class LoginWindow : Window { public LoginWindow(LoginViewModel vm) => DataContext = vm; }
 public class AboutWindow : Window;
 
-// issue 9: the till
-public class CashierWindow : Window { public CashierWindow(CashierViewModel vm) => DataContext = vm; }
-
 // issue 10: back-office dialogs
 public class ProductEditorWindow : Window { public ProductEditorWindow(ProductEditorViewModel vm) => DataContext = vm; }
 public class AdjustWindow : Window { public AdjustWindow(AdjustViewModel vm) => DataContext = vm; }
