@@ -326,6 +326,9 @@ public class BackOfficeTests
         Assert.Equal([3m, 7m], lots.Select(l => l.OnHand));
         var alerts = await shop.Inventory.AlertsAsync();
         Assert.Equal((1, 1), (alerts.ExpiringSoon, alerts.Expired));
+        // the alert tiles' filters: expiring within 30 days, and expired
+        Assert.Equal(["L1"], (await shop.Inventory.BalancesAsync(new StockQuery(ExpiringWithinDays: 30))).Select(r => r.BatchNo));
+        Assert.Equal(["L0"], (await shop.Inventory.BalancesAsync(new StockQuery(ExpiringWithinDays: -1))).Select(r => r.BatchNo));
         Assert.Equal("err.stock.notEnough", (await shop.Inventory.AdjustAsync(
             new AdjustRequest(milk, null, MovementType.WriteOff, 4, "spoilt", null, BatchId: lots[0].Id))).ErrorKey);
 

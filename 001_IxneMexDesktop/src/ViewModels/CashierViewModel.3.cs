@@ -509,6 +509,7 @@ public sealed partial class CashierViewModel : ObservableObject
         // The pre-picked quantity wins over it because it was the more recent decision the cashier
         // had actually made.
         var typed = _pendingQty ?? Multiplier;
+        _pendingQty = null;
         // The panel is closed before the lookup, because HandleLookupAsync may open the variant
         // panel, and that panel must not be closed straight afterwards.
         ClosePanel();
@@ -689,6 +690,7 @@ public sealed partial class CashierViewModel : ObservableObject
         CardRead = false;
         _approvalPermission = permission;
         _approvalAction = action;
+        OnPropertyChanged(nameof(ApprovalAction));
         // The action is stored, and the method returns a completed task straight away, so a
         // caller's await ends before anyone has approved.
         _afterApproval = a => run(a);

@@ -298,7 +298,7 @@ public sealed partial class EmployeesViewModel : ViewModelBase
         // Resetting the card form keeps a UID read for the previous user from being registered to
         // this one.
         ResetCardForm();
-        RunAsync(LoadCardsAsync);
+        SafeAsync(LoadCardsAsync);
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ public sealed class InventoryService
                 // rejected, as is anything over 60 characters.
                 if (no.Length == 0 || no.Length > 60) throw new StockRuleException("err.stock.batch");
                 var batch = await db.Batches.FirstOrDefaultAsync(b => b.ProductId == product.Id && b.BatchNo == no)
-                    ?? new Batch { ProductId = product.Id, BatchNo = no, ExpiryDate = r.ExpiryDate };
+                    ?? new Batch { ProductId = product.Id, BatchNo = no, ProductionDate = r.ProductionDate, ExpiryDate = r.ExpiryDate, CreatedAtUtc = _clock.UtcNow };
                 // An existing batch is already tracked and left as is, while a new one is Detached
                 // and must be added and saved so that its Id can go on the movement.
                 if (db.Batches.Entry(batch).State == Microsoft.EntityFrameworkCore.EntityState.Detached) { db.Batches.Add(batch); await db.SaveChangesAsync(); }
@@ -134,7 +134,7 @@ public sealed class InventoryService
                     {
                         // An unknown serial is created in stock; a known one may come back only if
                         // it was Returned for this same product.
-                        if (sn is null) db.SerialNumbers.Add(sn = new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialStatus.InStock });
+                        if (sn is null) db.SerialNumbers.Add(sn = new SerialNumber { Serial = s, ProductId = product.Id, Status = SerialStatus.InStock, CreatedAtUtc = _clock.UtcNow, UpdatedAtUtc = _clock.UtcNow });
                         else if (sn.Status != SerialStatus.Returned || sn.ProductId != product.Id)
                             throw new StockRuleException("err.serial.dup");
                         else sn.Status = SerialStatus.InStock;
@@ -210,6 +210,9 @@ public sealed class InventoryService
                 .Select(g => g.Key).ToHashSet();
             result = result.Where(r => low.Contains(r.ProductId)).ToList();
         }
+        // Batches expiring within that many days, or (a negative number) those already expired.
+        if (q.ExpiringWithinDays is { } days)
+            result = result.Where(r => days < 0 ? r.IsExpired : r.Expiry is { } e && e >= today && e <= today.AddDays(days)).ToList();
         return result;
     }
 
