@@ -167,11 +167,20 @@ public class BackOfficeTests
         Assert.True((await shop.Inventory.AdjustAsync(new AdjustRequest(phone, null, MovementType.OpeningIn, 2, "", 100, Serials: ["S1", "S2"]))).Ok);
         var lost = await shop.Inventory.AdjustAsync(new AdjustRequest(phone, null, MovementType.WriteOff, 1, "lost", null, Serials: ["S1"]));
         Assert.True(lost.Ok, lost.ErrorKey);
+        // A product with variants takes its opening balance on the variant the window names.
+        var scarf = await shop.ItemAsync("SCARF", 2);
+        var input = (await shop.Products.GetAsync(scarf))!.Product;
+        Assert.True((await shop.Products.SaveAsync(input with { Variants = [new VariantInput(null, "", "Red", "", "SCARF-RED", null, true)] })).Ok);
+        var red = (await shop.Products.GetAsync(scarf))!.Product.Variants[0].Id;
+        var opened = await shop.Inventory.AdjustAsync(new AdjustRequest(scarf, red, MovementType.OpeningIn, 5, "", 2));
+        Assert.True(opened.Ok, opened.ErrorKey);
 
         Assert.Equal(7m, Assert.Single(await shop.Inventory.BatchesInStockAsync(milk, null)).OnHand);
         Assert.Equal(["S2"], await shop.Inventory.SerialsInStockAsync(phone, null));
         Assert.Equal((7m, 7m), await shop.StockAsync(milk));
         Assert.Equal((1m, 1m), await shop.StockAsync(phone));
+        var redRow = Assert.Single(await shop.Inventory.BalancesAsync(new StockQuery("SCARF")));
+        Assert.Equal(("Red", 5m), (redRow.VariantText, redRow.OnHand));
         Assert.All(await shop.Inventory.MovementsAsync(milk), m => Assert.Equal("L1", m.BatchNo));
         var moves = await shop.Inventory.MovementsAsync(phone);
         Assert.Equal([("S1", -1m), ("S2", 1m), ("S1", 1m)], moves.Select(m => (m.Serial, m.Qty)));

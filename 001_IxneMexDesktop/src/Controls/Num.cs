@@ -2,10 +2,10 @@ using System.Globalization;
 
 namespace IxneMex.Desktop.Controls;
 
-/// <summary>Numbers as the screens show and read them: invariant digits, money in the shop's three decimals.</summary>
+/// <summary>Numbers as the screens show and read them: invariant digits, money in the shop's three decimals, a fourth where a cost has one.</summary>
 public static class Num
 {
-    public static string Money(decimal v) => v.ToString("N3", CultureInfo.InvariantCulture);
+    public static string Money(decimal v) => v.ToString("#,0.000#", CultureInfo.InvariantCulture);
 
     /// <summary>A quantity without trailing zeros: 2 → "2", 1.250 → "1.25".</summary>
     public static string Qty(decimal v) => v.ToString("0.###", CultureInfo.InvariantCulture);

@@ -121,7 +121,8 @@ public sealed partial class CashierViewModel : ObservableObject
                 // The in-stock serials are asked for at the moment of the sale, so a piece sold at
                 // another till moments ago is already missing from the list.
                 var free = await _inventory.SerialsInStockAsync(item.ProductId, item.VariantId);
-                if (!free.Contains(serial, StringComparer.OrdinalIgnoreCase))
+                if (!free.Contains(serial, StringComparer.OrdinalIgnoreCase)
+                    || _cart.Lines.Any(l => l.Item.ProductId == item.ProductId && string.Equals(l.Serial, serial, StringComparison.OrdinalIgnoreCase)))
                 {
                     // Not in stock — whether it was never booked in, sits on another line, or was
                     // already sold. One cashier outran another to the same piece, or this one did:
@@ -478,9 +479,10 @@ public sealed partial class CashierViewModel : ObservableObject
     private void ClosePanel()
     {
         // Closing any panel drops the stored approval action, so an approval waiting on that panel
-        // is abandoned.
+        // is abandoned, and a quantity typed before a variant pick.
         Panel = CashierPanel.None;
         SearchText = "";
+        _pendingQty = null;
         _afterApproval = null;
         ApprovalError = null;
     }

@@ -70,7 +70,7 @@ public sealed class InventoryService
         {
             var batchId = r.BatchId;
             // FirstAsync throws when the product id does not exist.
-            var product = await db.Products.FirstAsync(p => p.Id == r.ProductId);
+            var product = await db.Products.Include(p => p.Variants).FirstAsync(p => p.Id == r.ProductId);
             if (r.VariantId is { } vid)
             {
                 // The variant must be one of the product's own Variants; a variant that belongs to
