@@ -120,6 +120,7 @@ public class BackOfficeTests
         Assert.Equal([("Drinks", 0, "#1A2B3C"), ("Tea", 1, "#00FF00")], rows.Select(r => (r.NameEn, r.Depth, r.Color)));
         Assert.Equal("err.category.cycle", (await shop.Catalog.SaveCategoryAsync(
             new CategoryInput(drinks.Value, tea.Value, "مشروبات", "Drinks", "#1A2B3C", 1, true))).ErrorKey);
+        Assert.True((await shop.Catalog.SaveCategoryAsync(new CategoryInput(null, null, "خضار", null, "#00FF00", 2, true))).Ok);
     }
 
     [Fact] // job 22

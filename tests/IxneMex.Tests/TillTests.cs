@@ -86,6 +86,11 @@ public class TillTests
         await using var db = shop.Db.Create();
         Assert.Equal(-1.65m, await db.StockBalances.Where(b => b.ProductId == label.Item!.ProductId).SumAsync(b => b.OnHand));
         Assert.Equal(-1m, await db.StockBalances.Where(b => b.VariantId == large.VariantId).SumAsync(b => b.OnHand));
+
+        var edited = (await shop.Products.GetAsync(large.ProductId))!.Product;       // only a variant's price changes
+        Assert.True((await shop.Products.SaveAsync(edited with { Variants = [.. edited.Variants.Select(v => v with { Price = 7m })] })).Ok);
+        Assert.True(await catalog.RefreshIfChangedAsync());
+        Assert.Equal(7m, catalog.VariantsOf(large.ProductId).Single(v => v.Sku == "SHIRT-L").Price);
     }
 
     [Fact]
@@ -308,6 +313,8 @@ public class TillTests
         var first = await ExchangeAsync();
         var credit = (await returns.CreditAsync(first.Number))!;
         Assert.Equal(1.5m, credit.Amount);
+        Assert.Equal("err.return.creditGone", (await shop.Sales.CompleteAsync(Ring(catalog, ("TEA", 2)),   // one credit named twice
+            [new(PaymentMethod.Credit, credit.Amount, credit.Number), new(PaymentMethod.Credit, credit.Amount, credit.Number)])).ErrorKey);
         var spent = await shop.Sales.CompleteAsync(Ring(catalog, ("TEA", 3)),
             [new(PaymentMethod.Credit, credit.Amount, credit.Number), new(PaymentMethod.Cash, 5, null)]);
         Assert.True(spent.Ok, spent.ErrorKey);
@@ -379,6 +386,7 @@ public class TillTests
         await ProductAsync(shop, "CHEESE", "KG", 2.5m, weighedPlu: 42);
         await shop.ProductAsync("PHONE", 100, TrackingType.Serial);
         await shop.ProductAsync("TEA", 1.5m);
+        foreach (var n in "123456") await shop.ProductAsync("P" + n, 1);
         var catalog = await CatalogAsync(shop);
         var cart = new Cart();
         var weighed = cart.Add(catalog.Lookup(ScaleLabel.Build("21", 42, 500)), 1, null).Value!;
@@ -393,6 +401,9 @@ public class TillTests
         Assert.Equal("err.cart.discount", cart.Discount(null, 101, true).ErrorKey);
         Assert.Equal("err.notFound", cart.Add(catalog.Lookup("NOPE"), 1, null).ErrorKey);
         Assert.Equal(102.75m, cart.Totals.Total);
+        var equal = Ring(catalog, [.. "123456".Select(n => ("P" + n, 1m))]);
+        Assert.True(equal.Discount(null, 0.009m, false).Ok);                  // rounded-up shares of a small discount
+        Assert.All(equal.Lines, l => Assert.InRange(l.InvoiceDiscountShare, 0m, 0.002m));
     }
 
     [Fact]

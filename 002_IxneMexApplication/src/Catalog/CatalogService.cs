@@ -80,7 +80,7 @@ public sealed partial class CatalogService(IAppDbContextFactory factory, ISessio
         // A new entity is added only after all validation has passed, so a failed check leaves the
         // context unchanged.
         cat ??= db.Categories.Add(new Category()).Entity;
-        cat.ParentId = input.ParentId; cat.NameAr = input.NameAr.Trim(); cat.NameEn = input.NameEn.Trim();
+        cat.ParentId = input.ParentId; cat.NameAr = input.NameAr.Trim(); cat.NameEn = (input.NameEn ?? "").Trim();
         cat.Color = input.Color.ToUpperInvariant(); cat.SortOrder = input.SortOrder; cat.IsActive = input.IsActive;
         // The first save assigns the generated Id, which the audit entry needs for a new row. The
         // second save writes that audit entry.

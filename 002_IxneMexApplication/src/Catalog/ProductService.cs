@@ -161,8 +161,10 @@ public sealed class ProductService(IAppDbContextFactory factory, ISessionContext
             entry.Price = v.Price;
             entry.IsActive = v.IsActive;
         }
-        // Barcodes are always replaced wholesale by the input list rather than merged.
+        // Barcodes are always replaced wholesale by the input list rather than merged. The saves
+        // below commit together, so a failed later save leaves the old barcodes and fields in place.
         product.Barcodes.Clear();
+        await using var tx = await db.Database.BeginTransactionAsync();
         await db.SaveChangesAsync();   // توليد IDs للمتغيرات الجديدة
 
         // Each VariantSku is resolved against the now-saved variants by trimmed, exact SKU.
@@ -181,6 +183,7 @@ public sealed class ProductService(IAppDbContextFactory factory, ISessionContext
         audit.Add(db, creating ? "product.created" : "product.updated", "Product", product.Id.ToString(),
             $"{product.Sku} {product.NameAr} price={product.Price}");
         await db.SaveChangesAsync();
+        await tx.CommitAsync();
         return Result<int>.Success(product.Id);
     }
 

@@ -220,8 +220,9 @@ public sealed class Cart
             var share = i == _lines.Count - 1 || preDiscount == 0
                 ? left
                 : R(InvoiceDiscount * (l.Gross - l.Discount) / preDiscount);
-            // The cap keeps each line's Net at or above zero.
-            share = Math.Min(share, l.Gross - l.Discount);
+            // The cap keeps each line's Net at or above zero, and a share rounded up never takes
+            // more than is left, so no later line gets a negative share.
+            share = Math.Min(share, Math.Min(left, l.Gross - l.Discount));
             l.InvoiceDiscountShare = share; left -= share;
             l.Net = l.Gross - l.Discount - share;
 

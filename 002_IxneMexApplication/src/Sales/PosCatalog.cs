@@ -121,7 +121,7 @@ public sealed class PosCatalog
 
     /// <summary>
     /// Cheap staleness check: product count plus max per-row version plus a
-    /// barcode-row signature. Returns true when the snapshot was rebuilt.
+    /// barcode-row signature and the variants' fields. Returns true when the snapshot was rebuilt.
     /// </summary>
     public async Task<bool> RefreshIfChangedAsync()
     {
@@ -143,7 +143,11 @@ public sealed class PosCatalog
         // The highest barcode id catches a delete plus an add, which leaves the count unchanged
         // but raises the max id.
         var maxBarcode = await db.ProductBarcodes.MaxAsync(b => (int?)b.Id) ?? 0;
-        var variants = await db.ProductVariants.CountAsync();
+        // Variants are edited in place without touching their product's row, so their fields are
+        // part of the signature: a new price, SKU, label or deactivation forces a rebuild.
+        var variants = string.Join(",", await db.ProductVariants.OrderBy(v => v.Id)
+            .Select(v => v.Id + ":" + v.Sku + ":" + v.Size + ":" + v.Color + ":" + v.Model + ":" + v.Price + ":" + v.IsActive)
+            .ToListAsync());
 
         var taxes = string.Join(",", await db.TaxRates
             .Select(t => t.Percent + ":" + t.IsActive + ":" + t.IsInclusive).ToListAsync());
@@ -153,7 +157,7 @@ public sealed class PosCatalog
             .Select(x => x.Value).ToListAsync());
 
         // Parts are joined with "|", for example
-        // "120|00000000000007D1|300|412|45|15:True:False|…".
+        // "120|00000000000007D1|300|412|7:SHIRT-L:L:::6.000:True,…|15:True:False|…".
         return products.Count + "|" + maxVersion + "|" + barcodes + "|" + maxBarcode + "|" + variants
             + "|" + taxes + "|" + settings;
     }

@@ -165,8 +165,10 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
                     var credit = await db.Returns.FirstOrDefaultAsync(r => r.Number == pay.Reference
                         && r.Kind == ReturnKind.Exchange && r.ExchangeSaleId == null)
                         ?? throw new StockRuleException("err.return.creditGone");
-                    // Only an exact match is accepted; a credit cannot be part-used here.
-                    if (credit.Total != pay.Amount)
+                    // Only an exact match is accepted; a credit cannot be part-used here. A credit
+                    // already tied to this sale by an earlier payment is still tracked here
+                    // unsaved, so the query finds it again; it is refused, not counted twice.
+                    if (credit.Total != pay.Amount || credit.ExchangeSaleId is not null)
                         throw new StockRuleException("err.return.creditGone");
                     // Once tied to a sale, the credit no longer matches the ExchangeSaleId == null
                     // query above, so it cannot be redeemed again.

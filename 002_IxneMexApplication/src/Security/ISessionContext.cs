@@ -1,6 +1,6 @@
 /*
- * Keeps the signed-in till user and terminal code in memory, raising Changed on sign-in and
- * sign-out so listeners can refresh.
+ * Keeps the signed-in till user and terminal code in memory, raising Changed on sign-in,
+ * sign-out and a terminal change so listeners can refresh.
  */
 namespace IxneMex.Application.Security;
 
@@ -46,7 +46,7 @@ public sealed class SessionContext: ISessionContext
 	
 	public void SetTerminal(string? code)
 	{
-		// Unlike sign-in and sign-out, this raises no Changed event.
 		TerminalCode = code;
+		this.Changed?.Invoke(this, EventArgs.Empty);
 	}
 }
