@@ -792,7 +792,8 @@ public sealed partial class BackupService
             await using var input = File.OpenRead(file);
             await using var output = File.Create(raw);
             // Only BackupFile's password and damaged-data exceptions are mapped to failure keys;
-            // any other exception propagates to the caller.
+            // any other exception, a cancellation among them, deletes the partial output and
+            // propagates to the caller.
             var header = await BackupFile.DecryptAsync(input, output, password, ct);
             return (header, raw, null);
         }
@@ -807,6 +808,11 @@ public sealed partial class BackupService
         {
             File.Delete(raw);
             return (null, null, "err.backup.damaged");
+        }
+        catch
+        {
+            File.Delete(raw);
+            throw;
         }
     }
 
