@@ -136,6 +136,7 @@ public sealed class AppFlow(
 
         login.Closed += (_, _) =>
         {
+            vm.Detach();
             // A login closed without signing in leaves the session empty, which ends the program.
             if (session.User is null)
             {

@@ -378,8 +378,9 @@ public static class ReceiptLayout
             }
             var v = Text(value, size, bold, TextAlignment.Right);
             v.FlowDirection = FlowDirection.LeftToRight;          // money is a LATIN run
-            // The 12-unit gap is a left margin in English and a right margin in Arabic.
-            v.Margin = new Thickness(_arabic ? 0 : 12, 0, _arabic ? 12 : 0, 0);
+            // The 12-unit gap is a left margin in the grid's own direction, which the right-to-left
+            // Arabic body mirrors, so it always sits between the label and the value.
+            v.Margin = new Thickness(12, 0, 0, 0);
             // Column 1 is the auto-width value column. In a right-to-left body the grid's columns
             // run from the right.
             Grid.SetColumn(v, 1);

@@ -33,6 +33,11 @@ public sealed partial class AdjustViewModel : ViewModelBase
     /// has overtaken it.
     /// </summary>
     private int _searchTicket;
+    /// <summary>
+    /// Bumped by each refresh of the pick lists, so a refresh overtaken by a newer one (a variant
+    /// or type change while it awaited) stops before it fills the lists.
+    /// </summary>
+    private int _picksTicket;
 
     public AdjustViewModel(ProductService products, InventoryService inventory)
     {
@@ -224,8 +229,10 @@ public sealed partial class AdjustViewModel : ViewModelBase
             return;
         }
 
+        var ticket = ++_picksTicket;
         // Stock belongs to one size — the total shown and the pick lists are that size's.
         var rows = await _inventory.BalancesAsync(new StockQuery(_product.Sku));
+        if (ticket != _picksTicket) return;
         // Balances come by SKU and are narrowed to this product, and to rows labelled with the
         // chosen variant. For example, with M at 3 and L at 5 and M chosen, on-hand shows 3; with
         // no variant chosen it shows 8.
@@ -240,7 +247,9 @@ public sealed partial class AdjustViewModel : ViewModelBase
         if (IsBatch && !IsInbound)
         {
             // Only batches with something left to take may be the one taken from.
-            foreach (var option in await _inventory.BatchesInStockAsync(pid, CurrentVariant))
+            var batches = await _inventory.BatchesInStockAsync(pid, CurrentVariant);
+            if (ticket != _picksTicket) return;
+            foreach (var option in batches)
             {
                 // The with-expression makes a copy whose label carries the quantity left.
                 BatchChoices.Add(option with { Text = option.Text + "  —  " + Num.Qty(option.OnHand) });
@@ -253,7 +262,9 @@ public sealed partial class AdjustViewModel : ViewModelBase
         if (IsSerial && !IsInbound)
         {
             // The serials that are here now are what an issue can take.
-            foreach (var serial in await _inventory.SerialsInStockAsync(pid, CurrentVariant))
+            var serials = await _inventory.SerialsInStockAsync(pid, CurrentVariant);
+            if (ticket != _picksTicket) return;
+            foreach (var serial in serials)
             {
                 // ApplyAsync sends only the serials whose IsChecked is set.
                 SerialChoices.Add(new SerialPick { Serial = serial });

@@ -139,6 +139,12 @@ public sealed partial class CashierViewModel : ObservableObject
     private async Task FindReturnSaleAsync()
     {
         ReturnError = null;
+        // The sale shown before is dropped first, so a number that isn't found leaves nothing to
+        // return or void.
+        ReturnSale = null;
+        ReturnLines.Clear();
+        ReturnTitle = "";
+        ReturnTotal = M(0m);
         try
         {
             var sale = await _returns.FindSaleAsync(ReturnNumber);

@@ -403,6 +403,9 @@ public sealed partial class CashierViewModel : ObservableObject
     {
         // Does nothing when no card leg is pending, for example on a repeated confirm.
         if (CardMethod is not { } card) return;
+        // Cash taken while the card waited may have settled the bill; the charge stays pending to
+        // be declined, as a card leg never gives change.
+        if (_cardAmount > Remaining) { PayError = Loc.T("err.pay.cardTooMuch"); return; }
         AddPayment(card, _cardAmount, CardRef);
         // Clearing this ends the pending state, so a second confirm cannot add the same leg twice.
         CardMethod = null;

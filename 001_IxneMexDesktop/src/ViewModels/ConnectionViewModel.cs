@@ -58,8 +58,8 @@ public sealed partial class ConnectionViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Rebuilt on every read from the current field values, so each step uses what is on the form
-    /// at that moment.
+    /// Rebuilt on every read from the current field values; a connect reads it once, so all of its
+    /// steps use the same values.
     /// </summary>
     private ConnectionSettings Current =>
         new(Server, Database, WindowsAuth, SqlUser, SqlPassword);
@@ -81,8 +81,9 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(Server) || string.IsNullOrWhiteSpace(Database)) return;
 
         Status = Loc.T("conn.testing");
+        var settings = Current;
         // The test runs again here, so an unreachable server never reaches InitializeAsync.
-        var test = await DatabaseInitializer.TestServerAsync(Current);
+        var test = await DatabaseInitializer.TestServerAsync(settings);
         if (!test.Ok)
         {
             Status = null;
@@ -93,7 +94,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         Status = Loc.T("conn.preparing");
         // The connection string is built once, so the same string is used to prepare the database
         // and to publish it.
-        var cs = Current.ToConnectionString();
+        var cs = settings.ToConnectionString();
         try { await _initializer.InitializeAsync(cs); }
         catch (Exception e)
         {
@@ -105,7 +106,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
 
         // A failed save (read-only folder, full disk, locked file) is a recoverable
         // condition - not a startup crash. Show it next to the connect form.
-        try { _config.Save(Current); }
+        try { _config.Save(settings); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Status = null;

@@ -78,6 +78,11 @@ public sealed partial class CountSheetViewModel : ViewModelBase
     /// Stays null until LoadAsync runs; Post and Cancel do nothing before that.
     /// </summary>
     private CountRow? _count;
+    /// <summary>
+    /// The last save started. Each save waits for the one before it, so a value typed later is
+    /// never overwritten by an earlier one, and posting waits for them all.
+    /// </summary>
+    private Task _saving = Task.CompletedTask;
 
     public CountSheetViewModel(StockCountService counts)
     {
@@ -127,16 +132,22 @@ public sealed partial class CountSheetViewModel : ViewModelBase
         if (line.Counted.Trim().Length > 0)
         {
             // An unparsable number returns before the service is called, so the value stored
-            // earlier stays unchanged.
-            if (!Num.TryParse(line.Counted, out var n)) { line.Error = Loc.T("err.number"); return; }
+            // earlier stays unchanged; its error is set once the saves before it have landed, so
+            // none of them clears it.
+            if (!Num.TryParse(line.Counted, out var n)) { await _saving; line.Error = Loc.T("err.number"); return; }
             value = n;
         }
+        var before = _saving;
+        var done = new TaskCompletionSource();
+        _saving = done.Task;
         try
         {
+            await before;
             var saved = await _counts.SetCountedAsync(line.Row.Id, value);
             line.Error = saved.Ok ? null : Loc.T(saved.ErrorKey!);
         }
         catch (Exception ex) { App.WriteLog(ex); line.Error = Loc.F("err.unexpected", ex.Message); }
+        finally { done.SetResult(); }
         UpdateProgress();
     }
 
@@ -144,6 +155,8 @@ public sealed partial class CountSheetViewModel : ViewModelBase
     private Task PostAsync() => RunAsync(async () =>
     {
         if (_count is null) return;
+        // Saves still running finish first, so posting books what the sheet shows.
+        await _saving;
         // A line that failed to save must never be what posting silently books.
         if (Lines.Any(l => l.Error is not null)) { Error = Loc.T("count.fixErrors"); return; }
         var r = await _counts.PostAsync(_count.Id);

@@ -221,6 +221,9 @@ public sealed partial class EmployeesViewModel : ViewModelBase
         Error = null;
         Info = null;
         ClearPasswords?.Invoke(this, EventArgs.Empty);
+        // The previous user's cards and a UID read for them don't carry over to the new user.
+        ResetCardForm();
+        Cards.Clear();
     }
 
     [RelayCommand]

@@ -79,31 +79,35 @@ public sealed partial class InvoicesViewModel : ViewModelBase
         // preview and nothing to reprint from an earlier sale.
         Preview = null;
         _receipt = null;
-        if (Selected is null) return;
+        if (Selected is not { } selected) return;
 
-        _receipt = await _sales.ReceiptAsync(Selected.Row.Id);
-        if (_receipt is null) return;
+        var receipt = await _sales.ReceiptAsync(selected.Row.Id);
+        // A sale selected while this one loaded owns the preview and the receipt now.
+        if (receipt is null || selected != Selected) return;
+        _receipt = receipt;
 
         var store = await _settings.GetStoreAsync();
         var hardware = await _hardware.GetAsync();
-        var visual = ReceiptLayout.Receipt(_receipt, store, hardware, Currencies.Get(store.Currency));
+        if (selected != Selected) return;
+        var visual = ReceiptLayout.Receipt(receipt, store, hardware, Currencies.Get(store.Currency));
         Preview = ReceiptLayout.Render(visual).Bitmap;
     }
 
     [RelayCommand]
     private Task ReprintAsync() => RunAsync(async () =>
     {
-        // Nothing happens until ShowAsync has loaded a receipt for the selection.
-        if (_receipt is null) return;
+        // Nothing happens until ShowAsync has loaded a receipt for the selection. The receipt is
+        // taken once, so a selection changed while printing doesn't change what is printed.
+        if (_receipt is not { } receipt) return;
         var store = await _settings.GetStoreAsync();
         var hardware = await _hardware.GetAsync();
 
         var result = await _printer.PrintAsync(
-            ReceiptLayout.Receipt(_receipt, store, hardware, Currencies.Get(store.Currency)),
-            _receipt.Number + "-copy");
+            ReceiptLayout.Receipt(receipt, store, hardware, Currencies.Get(store.Currency)),
+            receipt.Number + "-copy");
         // The audit entry is written before the result is checked, so failed reprints are recorded
         // too.
-        await _audit.WriteAsync("receipt.reprinted", "Sale", _receipt.Number);
+        await _audit.WriteAsync("receipt.reprinted", "Sale", receipt.Number);
 
         if (!result.Ok)
         {
@@ -113,7 +117,7 @@ public sealed partial class InvoicesViewModel : ViewModelBase
         // When the result names a saved file, the message reports that file instead of a printed
         // copy.
         Info = result.SavedFile is null
-            ? Localization.Loc.F("pay.reprinted", _receipt.Number)
+            ? Localization.Loc.F("pay.reprinted", receipt.Number)
             : Localization.Loc.F("printer.savedFile", result.SavedFile);
     });
 }

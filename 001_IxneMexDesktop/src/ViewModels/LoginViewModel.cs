@@ -18,15 +18,20 @@ public sealed partial class LoginViewModel : ViewModelBase
 {
     private readonly AuthService _auth;
     private StoreSettings? _store;
+    private readonly EventHandler _onLanguageChanged;
 
     public LoginViewModel(AuthService auth, SettingsService settings, ISessionContext session)
     {
         _auth = auth;
         TerminalText = Loc.F("login.terminal", session.TerminalCode);
         // Language changes re-run Refresh so the terminal and store texts follow the new language.
-        Loc.Instance.LanguageChanged += (_, _) => Refresh(session);
+        _onLanguageChanged = (_, _) => Refresh(session);
+        Loc.Instance.LanguageChanged += _onLanguageChanged;
         _ = LoadAsync(settings, session);
     }
+
+    /// <summary>Unhooks from the language service so the closed sign-in window can be collected.</summary>
+    public void Detach() => Loc.Instance.LanguageChanged -= _onLanguageChanged;
 
     private async Task LoadAsync(SettingsService settings, ISessionContext session)
     {

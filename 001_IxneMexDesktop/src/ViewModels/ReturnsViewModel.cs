@@ -113,16 +113,19 @@ public sealed partial class ReturnsViewModel : ViewModelBase
         // leaves no stale preview and nothing for reprint.
         Preview = null;
         _receipt = null;
-        if (Selected is null) return;
+        if (Selected is not { } selected) return;
 
-        _receipt = await _returns.ReceiptAsync(Selected.Row.Id);
-        if (_receipt is null) return;
+        ReturnReceipt? receipt = await _returns.ReceiptAsync(selected.Row.Id);
+        // A return selected while this one loaded owns the preview and the receipt now.
+        if (receipt is null || selected != Selected) return;
+        _receipt = receipt;
 
         StoreSettings store = await _settings.GetStoreAsync();
         HardwareSettings hardwareSettings = await _hardware.GetAsync();
+        if (selected != Selected) return;
         CurrencyInfo cur = Currencies.Get(store.Currency);
         Preview = ReceiptLayout.Render(
-            ReceiptLayout.ReturnReceipt(_receipt, store, hardwareSettings, cur)).Bitmap;
+            ReceiptLayout.ReturnReceipt(receipt, store, hardwareSettings, cur)).Bitmap;
     }
 
     /// <summary>
@@ -131,19 +134,20 @@ public sealed partial class ReturnsViewModel : ViewModelBase
     [RelayCommand]
     private Task ReprintAsync() => RunAsync(async () =>
     {
-        // Without a loaded snapshot there is nothing to reprint, so the command does nothing.
-        if (_receipt is null) return;
+        // Without a loaded snapshot there is nothing to reprint, so the command does nothing. The
+        // snapshot is taken once, so a selection changed while printing doesn't change the copy.
+        if (_receipt is not { } receipt) return;
 
         StoreSettings store      = await _settings.GetStoreAsync();
         HardwareSettings hardware = await _hardware.GetAsync();
         CurrencyInfo cur             = Currencies.Get(store.Currency);
 
         PrintOutcome outcome = await _printer.PrintAsync(
-            ReceiptLayout.ReturnReceipt(_receipt, store, hardware, cur),
-            _receipt.Number + "-copy");
+            ReceiptLayout.ReturnReceipt(receipt, store, hardware, cur),
+            receipt.Number + "-copy");
         // The audit entry is written before the outcome is checked, so failed print attempts are
         // audited as well.
-        await _audit.WriteAsync("receipt.reprinted", "Return", _receipt.Number);
+        await _audit.WriteAsync("receipt.reprinted", "Return", receipt.Number);
 
         if (!outcome.Ok)
         {
@@ -154,7 +158,7 @@ public sealed partial class ReturnsViewModel : ViewModelBase
         // reprinted receipt number.
         Info = outcome.SavedFile is { } p
             ? Loc.F("printer.savedFile", p)
-            : Loc.F("pay.reprinted", _receipt.Number);
+            : Loc.F("pay.reprinted", receipt.Number);
     });
 
     /// <summary>

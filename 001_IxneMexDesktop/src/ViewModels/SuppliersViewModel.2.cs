@@ -70,6 +70,8 @@ public sealed partial class SuppliersViewModel : ViewModelBase
     /// started while it awaited, so fast typing in Search shows only the newest list.
     /// </summary>
     private int _ticket;
+    /// <summary>Set while LoadAsync picks the kept supplier again from the reloaded list.</summary>
+    private bool _reselecting;
 
     public SuppliersViewModel(SupplierService suppliers)
     {
@@ -86,8 +88,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         if (ticket != _ticket) return;
 
         // The selected id is kept before Clear so the same supplier can be picked again from the
-        // new items; assigning Selected can re-run OnSelectedChanged, which refills the form and
-        // reloads the statement.
+        // new items; while it is picked again, OnSelectedChanged keeps the form and messages.
         var keep = Selected?.Row.Id;
         Items.Clear();
         foreach (var r in list)
@@ -97,7 +98,9 @@ public sealed partial class SuppliersViewModel : ViewModelBase
 
         // Sums Balance over the listed rows only, so the total follows the current search.
         TotalOwed = Loc.F("sup.totalOwed", Num.Money(list.Sum(r => r.Balance)));
+        _reselecting = true;
         if (keep is not null) Selected = Items.FirstOrDefault(i => i.Row.Id == keep);
+        _reselecting = false;
     }
 
     partial void OnSearchChanged(string value) => SafeAsync(LoadAsync);
@@ -108,6 +111,9 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         // as it is.
         if (value is null) return;
         var r = value.Row;
+        // A reload picking the same supplier again keeps the form's unsaved edits and the
+        // messages; only the title follows the saved name.
+        if (_reselecting) { FormTitle = r.Name; return; }
 
         _editingId = r.Id;
         FormTitle = r.Name;
@@ -201,6 +207,8 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         var stmt = await _suppliers.StatementAsync(
             id, DateOnly.FromDateTime(From ?? DateTime.Today.AddDays(-30)),
             DateOnly.FromDateTime(To ?? DateTime.Today));
+        // Another supplier, or New, chosen while this loaded owns the statement now.
+        if (_editingId != id) return;
 
         Statement.Clear();
         // When the service returns no statement, the statement panel is hidden.

@@ -36,6 +36,7 @@ namespace IxneMex.Desktop.Views
             {
                 // Set before ShowLogin and Close so that OnClosing sees it and skips the exit.
                 _signingOut = true;
+                _vm.Detach();
                 App.Services.GetRequiredService<AppFlow>().ShowLogin();
                 Close();
             };
