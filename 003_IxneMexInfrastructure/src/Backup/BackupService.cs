@@ -905,9 +905,9 @@ public sealed partial class BackupService
                 foreach (var type in new[] { "D", "L" })
                 {
                     // Logical files of any type other than D or L get no MOVE clause.
-                    var logs = logical.Where(l => l.Type == type).ToList();
+                    var logicalOfType = logical.Where(l => l.Type == type).ToList();
                     var phys = physical.Where(p => p.Type == type).ToList();
-                    for (var i = 0; i < logs.Count; i++)
+                    for (var i = 0; i < logicalOfType.Count; i++)
                     {
                         // More logical files of a type than the target has
                         // physical ones: give the extra a new file beside the
@@ -919,7 +919,7 @@ public sealed partial class BackupService
                         // Logical names and targets go in as parameters @lD0, @tD0 and so on, so
                         // no file name or path is pasted into the SQL.
                         moves.Append(CultureInfo.InvariantCulture, $", MOVE @l{type}{i} TO @t{type}{i}");
-                        parameters.Add(new SqlParameter("@l" + type + i, logs[i].Name));
+                        parameters.Add(new SqlParameter("@l" + type + i, logicalOfType[i].Name));
                         parameters.Add(new SqlParameter("@t" + type + i, target));
                     }
                 }
