@@ -255,7 +255,7 @@ public static class ReceiptLayout
     /// <summary>
     /// The element tree as the printer wants it: an 8-bit gray buffer, 255 = white paper, 0 = black ink.
     /// </summary>
-    public static (byte[] Alpha, int Width, int Height, BitmapSource Bitmap) Render(FrameworkElement root)
+    public static (byte[] Gray, int Width, int Height, BitmapSource Bitmap) Render(FrameworkElement root)
     {
         // ActualWidth and ActualHeight are set only after layout, so root must come from Build.
         // Rounding up keeps a fractional last row or column.
