@@ -72,13 +72,12 @@ public sealed class ReturnService
     private static async Task<Dictionary<long, (decimal Qty, decimal Amount)>> ReturnedByLineAsync(
         IAppDbContext db, Guid saleId)
     {
-        var rows = await (
+        return await (
             from rl in db.ReturnLines
             where (from r in db.Returns where r.Id == rl.ReturnId && r.SaleId == saleId select r).Any()
             group rl by rl.SaleLineId into g
             select new { g.Key, Qty = g.Sum(x => x.Qty), Amount = g.Sum(x => x.Amount) })
             .ToDictionaryAsync(x => x.Key, x => (x.Qty, x.Amount));
-        return rows;
     }
 
     /// <summary>تنفيذ الاسترجاع/الإلغاء دفعة واحدة:
@@ -98,12 +97,12 @@ public sealed class ReturnService
         var result = await StockLedger.RunAsync(_factory, async db =>
         {
             // القفل يؤخَذ من أوّل عبارة قبل كل قرار حساس (صلاحيّة/موافقة/كمّيات).
-            var sale = await db.Sales.FromSqlInterpolated($"SELECT * FROM Sales WITH (UPDLOCK, ROWLOCK) WHERE Id = {req.SaleId}").ToListAsync();
-            var locked = sale.SingleOrDefault() ?? throw new StockRuleException("err.notFound");
+            var sales = await db.Sales.FromSqlInterpolated($"SELECT * FROM Sales WITH (UPDLOCK, ROWLOCK) WHERE Id = {req.SaleId}").ToListAsync();
+            var locked = sales.SingleOrDefault() ?? throw new StockRuleException("err.notFound");
             await db.SaleLines.Where(l => l.SaleId == locked.Id).LoadAsync();
             if (locked.Status == SaleStatus.Voided)
                 throw new StockRuleException("err.return.voided");
-            var shift = await db.Shifts.FirstOrDefaultAsync(s => s.TerminalCode == _session.TerminalCode && s.Status == 0)
+            var shift = await db.Shifts.FirstOrDefaultAsync(s => s.TerminalCode == _session.TerminalCode && s.Status == ShiftStatus.Open)
                 ?? throw new StockRuleException("err.shift.none");
             if (shift.UserId != _session.User!.Id)
                 throw new StockRuleException("err.shift.otherUser");
@@ -304,7 +303,7 @@ public sealed class ReturnService
                 r => r.Number == n && r.Kind == ReturnKind.Exchange && r.ExchangeSaleId == null);
             if (ret is null)
                 return Result.Fail("err.return.creditGone");
-            var shift = await db.Shifts.FirstOrDefaultAsync(s => s.TerminalCode == _session.TerminalCode && s.Status == 0);
+            var shift = await db.Shifts.FirstOrDefaultAsync(s => s.TerminalCode == _session.TerminalCode && s.Status == ShiftStatus.Open);
             if (shift is null)
                 return Result.Fail("err.shift.none");
             ret.Kind = ReturnKind.Refund;
