@@ -160,7 +160,6 @@ public sealed partial class PurchaseService(IAppDbContextFactory factory, ISessi
     public async Task<Result> ReceiveAsync(int id)
     {
         if(!session.Has("purchases.manage"))return Result.Fail("err.permission");
-        var number = "";
         return await StockLedger.RunAsync(factory, async db =>
         {
             var p = await db.Purchases.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id) ?? throw new StockRuleException("err.notFound");
@@ -168,7 +167,6 @@ public sealed partial class PurchaseService(IAppDbContextFactory factory, ISessi
             // The supplier must still be active when the goods arrive, even if it was active when
             // the draft was saved.
             if (!await db.Suppliers.AnyAsync(s => s.Id == p.SupplierId && s.IsActive)) throw new StockRuleException("err.purchase.supplier");
-            number = p.Number;
             var net = p.Lines.Sum(n => n.Net);
             var discount = p.InvoiceDiscount;
             var ordered = p.Lines.OrderBy(u => u.LineNo).ToList();
