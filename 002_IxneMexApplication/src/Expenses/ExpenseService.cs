@@ -17,7 +17,7 @@ using IxneMex.Domain.Security;
 namespace IxneMex.Application.Expenses;
 
 /// <summary>Expense categories and expenses. One feature behind <c>expenses.manage</c>. An expense is a single money-out entry: a date, a category, an amount, a method, a reference and an optional payee/employee/notes/attachment. There is no header/lines and no approval workflow; the only change an expense has is being cancelled, which keeps the row searchable and the numbering uninterrupted. The list joins the <see cref="ExpenseCategory"/> name so it reads the same under either language.</summary>
-public sealed class ExpenseService(IAppDbContextFactory factory, ISessionContext session, AuditService audit, IxneMex.Application.Common.IClock clock)
+public sealed class ExpenseService(IAppDbContextFactory factory, ISessionContext session, AuditService audit, IClock clock)
 {
     /// <summary>Which attachment types an expense will carry — PDF and the image types a receipt may be (jpg/jpeg/png).</summary>
     public static readonly IReadOnlyList<string> AttachmentTypes = [".pdf", ".jpg", ".jpeg", ".png"];

@@ -22,13 +22,13 @@ public sealed class CustomerService
     private readonly IAppDbContextFactory _factory;
     private readonly ISessionContext _session;
     private readonly AuditService _audit;
-    private readonly IxneMex.Application.Common.IClock _clock;
+    private readonly IClock _clock;
 
     public CustomerService(
         IAppDbContextFactory factory,
         ISessionContext session,
         AuditService audit,
-        IxneMex.Application.Common.IClock clock)
+        IClock clock)
     {
         _factory = factory;
         _session = session;
