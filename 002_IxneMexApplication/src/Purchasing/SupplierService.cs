@@ -44,9 +44,9 @@ public sealed class SupplierService
             var t = text.Trim();
             q = q.Where(s => s.Name.Contains(t) || (s.Phone != null && s.Phone.Contains(t)) || (s.ContactPerson != null && s.ContactPerson.Contains(t)));
         }
-        // The totals and last invoice date run as subqueries for each supplier. Only Posted
+        // The totals and last invoice date run as subqueries for each supplier. Only received
         // purchases count, but every payment counts. The nullable casts make an empty Sum give
-        // null, which becomes 0m. The last invoice date stays null when the supplier has no posted
+        // null, which becomes 0m. The last invoice date stays null when the supplier has no received
         // purchase.
         return await q.OrderBy(s => s.Name)
             .Select(s => new SupplierRow(s.Id, s.Name, s.ContactPerson, s.Phone, s.Email, s.Address, s.TaxNo,

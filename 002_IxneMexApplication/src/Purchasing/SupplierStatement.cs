@@ -8,7 +8,7 @@ using IxneMex.Domain.Purchasing;
 namespace IxneMex.Application.Purchasing;
 
 /// <summary>
-/// Read model for the CxP working statement (Nivel 2): one supplier's account
+/// Read model for the accounts-payable statement: one supplier's account
 /// over a date range — an opening balance, every movement, and the running
 /// balance after each one.
 /// </summary>

@@ -16,7 +16,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace IxneMex.Application.Reports;
 
-/// <summary>Read-only aggregation over the Sales Number range. The <i>response-audit Reports C1–C5</i>.</summary>
+/// <summary>Read-only aggregation over a range of local days.</summary>
 public sealed class ReportService
 {
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class ReportService
         this._session = session;
     }
 
-    // A range is local days; UTC-day summaries split mid-day (SaleService's day-boundary note).
+    // A range is local days; UTC-day summaries split mid-day.
     public static DateTime UtcStart(DateOnly day)
         => day.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local).ToUniversalTime();
 

@@ -6,7 +6,7 @@
  */
 namespace IxneMex.Application.Sales;
 
-/// <summary>One line of the in-memory cart. Engine fields are filled by PricingEngine.</summary>
+/// <summary>One line of the in-memory cart. The totals are filled by Cart's Recalculate.</summary>
 public sealed class CartLine
 {
     /// <summary>
@@ -41,7 +41,7 @@ public sealed class CartLine
     public string? Serial { get; }
     public bool FromScale { get; }
 
-    // ---- totals, filled by PricingEngine ----
+    // ---- totals, filled by Cart.Recalculate ----
     /// <summary>Qty × UnitPrice before any discount.</summary>
     public decimal Gross { get; internal set; }
     /// <summary>This line's share of the invoice-level discount.</summary>

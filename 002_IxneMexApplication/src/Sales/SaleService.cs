@@ -267,7 +267,7 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
         Tax = l.Tax, Total = l.Total, Serial = l.Serial
     };
 
-    /// <summary>POSTPONED leg, step 1 — on the caller's thread, never inside the ledger: builds the sale</summary>
+    /// <summary>Offline leg — on the caller's thread, never inside the ledger: builds the sale</summary>
     /// <summary>from the same CheckPayments the live path uses, but takes NO lock, touches NO row, and takes</summary>
     /// <summary>its shift and customer at face value (both checked again under the lock when POSTED).</summary>
     public Result<Sale> PrepareOffline(Cart cart, IReadOnlyList<PaymentInput> payments, int shiftId, string number)
