@@ -12,7 +12,7 @@ public sealed record ReturnLineRequest(long SaleLineId, decimal Qty, ReturnCondi
 
 /// <summary>A return, as the cashier screen submits it.</summary>
 /// <param name="SaleId">The sale.</param>
-/// <param name="Kind">Full or partial — reported apart, because they are not the same documents.</param>
+/// <param name="Kind">Refund, exchange or void — reported apart, because they are not the same documents.</param>
 /// <param name="Lines">What is coming back.</param>
 /// <param name="Reason">Why the customer is returning it.</param>
 /// <param name="RefundMethod">How it is refunded.</param>
