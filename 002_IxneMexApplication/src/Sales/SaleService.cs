@@ -30,8 +30,8 @@ namespace IxneMex.Application.Sales;
 public sealed class SaleService(IAppDbContextFactory factory, ISessionContext session, AuditService audit,
                                 StockLedger ledger, IClock clock)
 {
-    /// <summary>Rings a sale at this terminal: numbers it from the terminal's counter, records its lines and</summary>
-    /// <summary>payments and takes the goods off the shelf, all inside one stock transaction.</summary>
+    /// <summary>Rings a sale at this terminal: numbers it from the terminal's counter, records its lines and
+    /// payments and takes the goods off the shelf, all inside one stock transaction.</summary>
     public async Task<Result<SaleReceipt>> CompleteAsync(Cart cart, IReadOnlyList<PaymentInput> payments)
     {
         // Checked before the cart or payments are looked at, so a user without the permission
@@ -211,9 +211,9 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
         return result.Ok ? Result<SaleReceipt>.Success(receipt!) : Result<SaleReceipt>.Fail(result.ErrorKey);
     }
 
-    /// <summary>Whether the payments cover the total — and why a change or shortfall is wanted.</summary>
-    /// <summary>Change comes out of the cash the customer handed over; on a card, or with notes and a card</summary>
-    /// <summary>that overshoot, there is nothing to take it out of and the cashier is asked to adjust.</summary>
+    /// <summary>Whether the payments cover the total — and why a change or shortfall is wanted.
+    /// Change comes out of the cash the customer handed over; on a card, or with notes and a card
+    /// that overshoot, there is nothing to take it out of and the cashier is asked to adjust.</summary>
     private static PaymentCheck CheckPayments(decimal total, IReadOnlyList<PaymentInput> payments)
     {
         // An empty payment list or any zero or negative amount is refused outright.
@@ -252,8 +252,8 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
     /// </summary>
     public static SaleReceipt Receipt(Sale s, string? customerName) => ToReceipt(s, customerName);
 
-    /// <summary>Copies the worksheet row into the persisted one. UnitCost is settled under the lock instead,</summary>
-    /// <summary>when the product is read anyway for the deductions.</summary>
+    /// <summary>Copies the worksheet row into the persisted one. UnitCost is settled under the lock instead,
+    /// when the product is read anyway for the deductions.</summary>
     private static SaleLine NewLine(CartLine l, int lineNo) => new()
     {
         LineNo = lineNo, ProductId = l.Item.ProductId, VariantId = l.Item.VariantId,
@@ -267,9 +267,9 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
         Tax = l.Tax, Total = l.Total, Serial = l.Serial
     };
 
-    /// <summary>Offline leg — on the caller's thread, never inside the ledger: builds the sale</summary>
-    /// <summary>from the same CheckPayments the live path uses, but takes NO lock, touches NO row, and takes</summary>
-    /// <summary>its shift and customer at face value (both checked again under the lock when POSTED).</summary>
+    /// <summary>Offline leg — on the caller's thread, never inside the ledger: builds the sale
+    /// from the same CheckPayments the live path uses, but takes NO lock, touches NO row, and takes
+    /// its shift and customer at face value (both checked again under the lock when POSTED).</summary>
     public Result<Sale> PrepareOffline(Cart cart, IReadOnlyList<PaymentInput> payments, int shiftId, string number)
     {
         // The same permission and empty-cart gates as the live path, without touching the
@@ -326,8 +326,8 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
         return sale;
     }
 
-    /// <summary>POSTED duplicates are no-ops, never amendments (upload is at-most-once). On success returns</summary>
-    /// <summary>true; a duplicate returns false so the upload job does not export it a second time.</summary>
+    /// <summary>POSTED duplicates are no-ops, never amendments (upload is at-most-once). On success returns
+    /// true; a duplicate returns false so the upload job does not export it a second time.</summary>
     public async Task<Result<bool>> PostOfflineAsync(Sale offline)
     {
         // A row uploaded by a device we did not vet must lose whatever is wrong with it before any book is
@@ -414,8 +414,8 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
         return result.Ok ? Result<bool>.Success(posted) : Result<bool>.Fail(result.ErrorKey);
     }
 
-    /// <summary>The structural checks a queued sale has to pass before PostOfflineAsync will move a warehouse</summary>
-    /// <summary>for it. Null is a clean sale; anything else is the flaw, for the rejection log.</summary>
+    /// <summary>The structural checks a queued sale has to pass before PostOfflineAsync will move a warehouse
+    /// for it. Null is a clean sale; anything else is the flaw, for the rejection log.</summary>
     internal static string? CheckOffline(Sale s)
     {
         // An empty id, no lines or more than 500 lines are all reported as "lines".
@@ -449,8 +449,8 @@ public sealed class SaleService(IAppDbContextFactory factory, ISessionContext se
     private static string? Trim(string? s) =>
         string.IsNullOrWhiteSpace(s) ? null : s.Trim()[..Math.Min(60, s.Trim().Length)];
 
-    /// <summary>Takes a sold line off the shelf: the scanned serial, the batches soonest to expire first,</summary>
-    /// <summary>or the plain balance.</summary>
+    /// <summary>Takes a sold line off the shelf: the scanned serial, the batches soonest to expire first,
+    /// or the plain balance.</summary>
     private async Task DeductAsync(IAppDbContext db, Product p, SaleLine line, string number)
     {
         // A serial line always removes exactly one unit: the scanned serial, which must still be
