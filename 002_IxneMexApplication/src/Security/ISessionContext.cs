@@ -1,52 +1,28 @@
 /*
- * Keeps the signed-in till user and terminal code in memory, raising Changed on sign-in,
- * sign-out and a terminal change so listeners can refresh.
+ * Holds the signed-in user and this machine's terminal code for the application. Has answers
+ * permission checks; SignIn, SignOut and SetTerminal change that state, and Changed is raised on
+ * each such change.
  */
 namespace IxneMex.Application.Security;
 
-using System;
-using System.Collections.Generic;
-
-public sealed record SignedInUser(
-	int           Id,
-	string        UserName,
-	string        FullName,
-	string        RoleCode,
-	string        RoleNameAr,
-	string        RoleNameEn,
-	IReadOnlySet<string> Permissions,
-	string?       PreferredLanguage);
-
-public sealed class SessionContext: ISessionContext
+/// <summary>
+/// Who is behind the program now. Authorization is decided through this,
+/// not through the screen.
+/// </summary>
+public interface ISessionContext
 {
-	public SignedInUser? User			  { get; private set; }
-	public string?		 TerminalCode	  { get; private set; }
-	
-	public event EventHandler? Changed;
-	
-	/// <summary>
-	/// Returns false when nobody is signed in; the Administrator role code passes every check, and
-	/// any other role needs the permission in its set.
-	/// </summary>
-	public bool Has(string permission)
-		=> User is not null &&
-		   (User.RoleCode == "Administrator" || User.Permissions.Contains(permission));
-	
-	public void SignIn(SignedInUser user)
-	{
-		User = user;
-		this.Changed?.Invoke(this, EventArgs.Empty);
-	}
-	
-	public void SignOut()
-	{
-		User = null;
-		this.Changed?.Invoke(this, EventArgs.Empty);
-	}
-	
-	public void SetTerminal(string? code)
-	{
-		TerminalCode = code;
-		this.Changed?.Invoke(this, EventArgs.Empty);
-	}
+    SignedInUser? User { get; }
+
+    /// <summary>This machine's code, as the register knows it.</summary>
+    string? TerminalCode { get; }
+
+    bool Has(string permission);
+    void SignIn(SignedInUser user);
+    void SignOut();
+
+    /// <summary>Tells the context which register this machine is.</summary>
+    void SetTerminal(string? code);
+
+    /// <summary>Raised whenever the signed-in user or the terminal changes.</summary>
+    event EventHandler? Changed;
 }
