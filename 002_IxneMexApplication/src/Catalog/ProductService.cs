@@ -123,7 +123,7 @@ public sealed class ProductService(IAppDbContextFactory factory, ISessionContext
             // Once any movement exists for the product, only tracking type, unit and TrackStock
             // are frozen; names, prices and the rest stay editable.
             var keysChanged = product.Tracking != input.Tracking || product.UnitId != input.UnitId
-                || product.TrackStock != input.TrackStock;   // طبيعة تتبع المخزون = كمية تقديرية + جرد ينتج فروقات وهمية (دفعة 7ج)
+                || product.TrackStock != input.TrackStock;   // طبيعة تتبع المخزون = كمية تقديرية + جرد ينتج فروقات وهمية
             if (keysChanged && await db.StockMovements.AnyAsync(m => m.ProductId == product.Id))
                 return Result<int>.Fail("err.product.locked");
         }

@@ -22,9 +22,9 @@ namespace IxneMex.Application.Catalog;
 /// <param name="WarrantyMonths">Warranty months / شهور الضمان.</param>
 /// <param name="TrackStock">Track quantity / تتبع الكمية.</param>
 /// <param name="IsActive">Active flag / تفعيل.</param>
-/// <param name="Variants">Initial size variants to link (FR-CAT-006) / متغيرات المقاس (FR-CAT-006).</param>
-/// <param name="Barcodes">Additional barcodes to link (FR-CAT-004) / باركودات إضافية (FR-CAT-004).</param>
-/// <param name="SupplierId">Default supplier (optional, S23.5a) / المورد الافتراضي (اختياري).</param>
+/// <param name="Variants">Initial size variants to link / متغيرات المقاس.</param>
+/// <param name="Barcodes">Additional barcodes to link / باركودات إضافية.</param>
+/// <param name="SupplierId">Default supplier (optional) / المورد الافتراضي (اختياري).</param>
 public sealed record ProductInput(
     int? Id,
     string NameAr,
@@ -48,10 +48,10 @@ public sealed record ProductInput(
 
 /// <summary>
 /// Everything the product editor/workspace needs in one read: the editable product input plus
-/// the two facts that drive the locked UI states (S23.5a, DEC-020) and the image flag (S17.4).<br/>
+/// the two facts that drive the locked UI states and the image flag.<br/>
 /// حزمة قراءة محرر/مساحة الصنف: مدخل التحرير + حالتا القفل + العلم.
 /// </summary>
 /// <param name="Product">Editable product shape / شكل الصنف القابل للتحرير.</param>
-/// <param name="HasMovements">True once the item has stock ledger movements → tracking is locked. S23.5a.</param>
-/// <param name="HasImage">True when a <c>catalog.upload</c> surface attachment exists. S17.4.</param>
+/// <param name="HasMovements">True once the item has stock ledger movements → tracking is locked.</param>
+/// <param name="HasImage">True when a <c>catalog.upload</c> surface attachment exists.</param>
 public sealed record ProductDetails(ProductInput Product, bool HasMovements, bool HasImage);
