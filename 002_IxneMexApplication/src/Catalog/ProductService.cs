@@ -91,11 +91,11 @@ public sealed class ProductService(IAppDbContextFactory factory, ISessionContext
             [.. p.Barcodes.OrderBy(b => b.Id).Select(b => new BarcodeInput(b.Code,
                 b.VariantId is { } vid ? variantSku[vid] : null, b.UnitId, b.Factor, b.Price))],
             p.SupplierId);
-        // hasStock tells the caller whether key fields are locked, using the same movement check
+        // hasMovements tells the caller whether key fields are locked, using the same movement check
         // that SaveAsync applies.
-        var hasStock = await db.StockMovements.AnyAsync(m => m.ProductId == id);
+        var hasMovements = await db.StockMovements.AnyAsync(m => m.ProductId == id);
         var hasImage = await db.ProductImages.AnyAsync(i => i.ProductId == id);
-        return new ProductDetails(input, hasStock, hasImage);
+        return new ProductDetails(input, hasMovements, hasImage);
     }
 
     public async Task<Result<int>> SaveAsync(ProductInput input)
@@ -244,9 +244,9 @@ public sealed class ProductService(IAppDbContextFactory factory, ISessionContext
         var unitIds = new HashSet<int>();
         foreach (var b in p.Barcodes)
         {
-            var add = (b.Code ?? "").Trim();
-            if (!Barcodes.IsValid(add)) return Result.Fail("err.barcode.invalid");
-            if (!codes.Add(add)) return Result.Fail("err.barcode.exists");
+            var code = (b.Code ?? "").Trim();
+            if (!Barcodes.IsValid(code)) return Result.Fail("err.barcode.invalid");
+            if (!codes.Add(code)) return Result.Fail("err.barcode.exists");
             if (b.Factor <= 0 || (!unit.AllowsDecimal && b.Factor != decimal.Truncate(b.Factor))) return Result.Fail("err.barcode.factor");
             if (b.Price is < 0) return Result.Fail("err.product.negative");
             if (b.VariantSku is { Length: > 0 } vs && p.Variants.All(v => !string.Equals(v.Sku.Trim(), vs.Trim(), StringComparison.Ordinal)))

@@ -59,8 +59,8 @@ public sealed class SettingsService
     public async Task<Result> SaveStoreAsync(StoreSettings s)
     {
         if (!_session.Has("settings.manage")) return Result.Fail("err.permission");
-        var v = Validate(s);
-        if (!v.Ok) return v;
+        var check = Validate(s);
+        if (!check.Ok) return check;
         await using var db = _factory.Create();
         var changed = await WriteAsync(db, s);
         // When nothing changed, no audit entry is added and the save that follows has no changes

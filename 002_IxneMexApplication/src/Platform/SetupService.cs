@@ -24,10 +24,10 @@ public sealed class SetupService(IAppDbContextFactory factory, AuditService audi
 
     public async Task<Result> CompleteAsync(SetupRequest r)
     {
-        var store = SettingsService.Validate(r.Store);
-        if (!store.Ok) return store;
-        var user = UserService.Validate(new UserInput(r.AdminUserName, r.AdminFullName, 0, true, r.Store.DefaultLanguage));
-        if (!user.Ok) return user;
+        var storeCheck = SettingsService.Validate(r.Store);
+        if (!storeCheck.Ok) return storeCheck;
+        var userCheck = UserService.Validate(new UserInput(r.AdminUserName, r.AdminFullName, 0, true, r.Store.DefaultLanguage));
+        if (!userCheck.Ok) return userCheck;
         if (r.Password != r.Confirm) return Result.Fail("err.password.mismatch");
         if (!PasswordHasher.IsStrongEnough(r.Password)) return Result.Fail("err.password.weak");
 

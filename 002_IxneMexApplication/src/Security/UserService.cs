@@ -54,8 +54,8 @@ public sealed partial class UserService(IAppDbContextFactory factory, ISessionCo
         if (!session.Has("users.manage"))
             return Result<int>.Fail("err.permission");
         // All checks that need no database run before a context is opened.
-        var val = Validate(input);
-        if (!val.Ok) return Result<int>.Fail(val.ErrorKey!);
+        var check = Validate(input);
+        if (!check.Ok) return Result<int>.Fail(check.ErrorKey!);
         if (password != confirm)
             return Result<int>.Fail("err.password.mismatch");
         if (!PasswordHasher.IsStrongEnough(password))
@@ -94,8 +94,8 @@ public sealed partial class UserService(IAppDbContextFactory factory, ISessionCo
     {
         if (!session.Has("users.manage"))
             return Result.Fail("err.permission");
-        var val = Validate(input);
-        if (!val.Ok) return val;
+        var check = Validate(input);
+        if (!check.Ok) return check;
 
         await using var db = factory.Create();
         // The role is loaded because the administrator guard and the change list read the current
