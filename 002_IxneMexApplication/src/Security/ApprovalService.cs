@@ -54,7 +54,7 @@ public sealed class ApprovalService(IAppDbContextFactory factory, AuditService a
         if (user != null && !validPassword)
         {
             user.FailedLogins++;
-            if (user.FailedLogins >= 5)
+            if (user.FailedLogins >= AuthService.MaxFailedAttempts)
             {
                 user.FailedLogins = 0;
                 user.LockedUntilUtc = now + AuthService.LockoutDuration;
