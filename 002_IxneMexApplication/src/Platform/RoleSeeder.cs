@@ -68,7 +68,7 @@ public static class RoleSeeder
         // lacks it.
         if (version < 2)
             foreach (var role in existing.Where(r => r.IsSystem))
-                foreach (var (_, permission) in Permissions.Added.Where(a => a.Item1 > version))
+                foreach (var (_, permission) in Permissions.Added.Where(a => a.Version > version))
                     if (Permissions.DefaultsFor(role.Code).Contains(permission)
                         && role.Permissions.All(p => p.Permission != permission))
                         role.Permissions.Add(new RolePermission { Permission = permission });
