@@ -82,7 +82,7 @@ public static class BackupFile
         {
             // Asks only for the bytes still owed, so the final chunk comes out short and reading
             // never goes past PlainSize.
-            var n = await ReadFullAsync(plain, buffer, (int)Math.Min((long)ChunkSize, remaining), ct);
+            var n = await ReadFullAsync(plain, buffer, (int)Math.Min(ChunkSize, remaining), ct);
             remaining -= n;
             var last = remaining == 0;
             aes.Encrypt(Nonce(prefix, index), buffer.AsSpan(0, n), cipher.AsSpan(0, n), tag, Aad(headerBytes, index, last));
