@@ -1,4 +1,4 @@
 namespace IxneMex.Application.Inventory;
 
-/// <summary>One row of inventory valuation — by category.</summary>
-public sealed record ValuationRow(string CategoryAr, string CategoryEn, decimal Quantity, decimal Value);
+/// <summary>One row of inventory valuation — by product.</summary>
+public sealed record ValuationRow(string NameAr, string NameEn, decimal Quantity, decimal Value);
