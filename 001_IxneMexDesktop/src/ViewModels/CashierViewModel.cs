@@ -1,413 +1,365 @@
 /*
- * Drives the cashier's shift lifecycle and split payment for the current sale. LoadShiftAsync
- * reads the open shift into _shift and either prompts to open one or blocks the screen when the
- * shift belongs to another user. Closing runs in two steps: OpenCloseShiftAsync builds the summary
- * panel, then CloseShiftAsync records the counted cash, prints the report and reloads. Payment
- * starts at OpenPay, which is gated by ShiftReady. Each cash or card leg goes through AddPayment
- * into Payments, and RefreshPay recomputes the due, paid, remaining and change figures and the
- * suggested cash amounts from Payments and the cart total.
+ * Holds the state of the cashier screen and the commands bound to it, split across several partial
+ * files that share the same cart, payment list and observable text. The constructor stores the
+ * injected services and reads permissions, the cashier's name and the terminal code from the
+ * session. It then starts InitAsync without awaiting it. Until InitAsync has loaded the catalogue,
+ * IsReady stays false and TypeChar and EnterAsync ignore input. Every command reports back through
+ * Show or Fail, which drive the one status bar.
  */
+using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxneMex.Application.Catalog;
+using IxneMex.Application.Common;
 using IxneMex.Application.Inventory;
 using IxneMex.Application.Platform;
-using IxneMex.Application.Security;
 using IxneMex.Application.Sales;
+using IxneMex.Application.Security;
+using IxneMex.Domain.Common;
+using IxneMex.Domain.Inventory;
+using IxneMex.Domain.Sales;
 using IxneMex.Desktop.Controls;
 using IxneMex.Desktop.Localization;
 using IxneMex.Desktop.Printing;
-using IxneMex.Domain.Common;
-using IxneMex.Domain.Sales;
 
 namespace IxneMex.Desktop.ViewModels;
 
+/// <summary>
+/// The cashier. Everything a cashier enters lands in one text line; the line decides what it
+/// is. A number glued to the front of a code is a multiplier. While an item is pending, the
+/// line is its weight.
+/// </summary>
 public sealed partial class CashierViewModel : ObservableObject
 {
+    private readonly PosCatalog _catalog;
     /// <summary>
-    /// The last loaded shift, or null when none is open. Both the close commands and ShiftReady
-    /// decide from it.
+    /// One buffer for every source of input: keyboard characters, keypad presses and scans all land
+    /// here with a tick stamp. Both the selling path and the payment panel read it back through
+    /// Enter.
     /// </summary>
-    private ShiftRow? _shift;
+    private readonly ScanBuffer _buffer = new();
+    private readonly HeldSaleService _held;
+    private readonly ApprovalService _approvals;
+    private readonly ISessionContext _session;
+    private readonly AuditService _audit;
+    private readonly InventoryService _inventory;
+    private readonly ProductService _products;
+    private readonly Dictionary<int, byte[]?> _images = new();
+    private readonly ShiftService _shifts;
+    private readonly SaleService _sales;
+    private readonly CustomerService _customers;
+    private readonly ReceiptPrinter _printer;
     /// <summary>
-    /// Set when the loaded shift belongs to another user. OpenShiftAsync does nothing while it is
-    /// set, and CloseOtherShiftAsync clears it.
+    /// Holds default settings until InitAsync replaces it, which happens only after the catalogue
+    /// has loaded and Sync has run. A receipt laid out before then would use the defaults.
     /// </summary>
-    [ObservableProperty] private bool _shiftBlocked;
-    [ObservableProperty] private bool _canCloseOtherShift;
-
-    // ── Pay: any number of cash / card legs until the bill is settled
-    [ObservableProperty] private bool _payComplete;
-    [ObservableProperty] private string? _payError;
-    /// <summary>
-    /// A non-null value means a card leg is waiting for the cashier to confirm it. ConfirmCard
-    /// reads it and then resets it.
-    /// </summary>
-    [ObservableProperty] private PaymentMethod? _cardMethod;
-    /// <summary>
-    /// The amount fixed by StartCard. It is added to Payments only when ConfirmCard runs.
-    /// </summary>
-    private decimal _cardAmount;
-    [ObservableProperty] private string? _customerError;
-    [ObservableProperty] private string? _closeError;
-
-    // ── Catalog / search / hold / quick keys ───────────────────────────
-    private PosItem? _pendingItem;
-    private LookupResult? _pendingHit;
-    private decimal? _pendingQty;
-    private bool _pendingSerial;
-    private Func<Approver, Task>? _afterApproval;
-    private DateTime _clearArmedUntil;
-    [ObservableProperty] private CartLineItem? _selectedLine;
-    [ObservableProperty] private decimal? _multiplier;
-    [ObservableProperty] private BarState _barState;
-    [ObservableProperty] private bool _hasSavings;
-    [ObservableProperty] private bool _hasTax;
-    [ObservableProperty] private CashierPanel _panel;
-    [ObservableProperty] private string? _approvalError;
-    [ObservableProperty] private bool _showShareholder;
-
-    // ── Connectivity / offline sales ───────────────────────────────────
-    [ObservableProperty] private bool _isReady;
-    [ObservableProperty] private bool _isOffline;
-
-    // ── Exchange credit: a refund owed to the customer. While it's pending,
-    // the shift can't be closed — Close Shift says so and shows the credit.
-    private ReturnService _returns;
-    private AuthRulesService _rulesService;
-    /// <summary>
-    /// While this is non-null, OpenCloseShiftAsync refuses to close the shift and shows the credit
-    /// instead.
-    /// </summary>
-    private ExchangeCredit? _credit;
-    [ObservableProperty] private ReturnableSale? _returnSale;
-    [ObservableProperty] private string? _returnError;
-    [ObservableProperty] private ApprovalMode _approvalMode;
-    [ObservableProperty] private bool _cardRead;
-    private bool _anyCard;
-
-    public bool CanOpenDrawer { get; }
-
-    public event EventHandler? FocusCustomer;
-    public event EventHandler? FocusCounted;
+    private Application.Platform.StoreSettings _store = StoreSettings.Defaults;
+    private readonly HardwareSettingsService _hardware;
 
     /// <summary>
-    /// There are three outcomes: no shift, where the open-shift panel and prompt are shown; another
-    /// user's shift, where the screen is blocked; or the session user's own shift, where only
-    /// ShiftText is updated.
+    /// Three decimal places only until InitAsync rebuilds the cart with the store currency's
+    /// decimals. EnterAsync refuses input before IsReady, so no line is added to this first cart.
     /// </summary>
-    private async Task LoadShiftAsync()
+    private Cart _cart = new(3);
+    private CurrencyInfo _currency = Currencies.KWD;
+    public ObservableCollection<CartLineItem> Lines { get; } = new();
+    public ObservableCollection<ResultRow> SearchResults { get; } = new();
+    public ObservableCollection<QuickTile> QuickTiles { get; } = new();
+    public ObservableCollection<ResultRow> VariantChoices { get; } = new();
+    public ObservableCollection<HeldItem> HeldList { get; } = new();
+    public ObservableCollection<PaymentItem> Payments { get; } = new();
+    public ObservableCollection<CashChoice> CashChoices { get; } = new();
+    public ObservableCollection<CustomerItem> CustomerResults { get; } = new();
+
+    [ObservableProperty] private string entry = "";
+    [ObservableProperty] private string multiplierText = "";
+    [ObservableProperty] private string barTitle = "";
+    [ObservableProperty] private string barDetail = "";
+    [ObservableProperty] private string barAmount = "";
+    /// <summary>
+    /// Three decimals, matching the initial cart.
+    /// </summary>
+    [ObservableProperty] private string total = "0.000";
+    [ObservableProperty] private string subtotal = "";
+    [ObservableProperty] private string discounts = "";
+    [ObservableProperty] private string tax = "";
+    [ObservableProperty] private string savings = "";
+    [ObservableProperty] private string countText = "";
+    [ObservableProperty] private string searchText = "";
+    [ObservableProperty] private string panelTitle = "";
+    [ObservableProperty] private string approvalUser = "";
+    /// <summary>
+    /// A plain property, so writing it raises no change notification and nothing is echoed back to
+    /// the view.
+    /// </summary>
+    public string ApprovalPassword { get; set; } = "";
+    private string _approvalPermission = "";
+    private string _approvalAction = "";
+
+    [ObservableProperty] private string offlineText = "";
+
+    private AuthRules _rules = AuthRules.Defaults;
+
+    [ObservableProperty] private string shiftText = "";
+    [ObservableProperty] private string shiftMessage = "";
+    [ObservableProperty] private string payDue = "";
+    [ObservableProperty] private string payPaid = "";
+    [ObservableProperty] private string payRemaining = "";
+    [ObservableProperty] private string payChange = "";
+    [ObservableProperty] private string cardAmountText = "";
+    [ObservableProperty] private string cardRef = "";
+    [ObservableProperty] private string customerName = "";
+    [ObservableProperty] private string customerSearch = "";
+    [ObservableProperty] private string newCustomerName = "";
+    [ObservableProperty] private string newCustomerPhone = "";
+    [ObservableProperty] private string shareholderNo = "";
+    public ObservableCollection<ShiftLine> ShiftLines { get; } = new();
+    [ObservableProperty] private string countedCash = "";
+    [ObservableProperty] private string expectedCashText = "";
+    [ObservableProperty] private string storeName = "";
+    [ObservableProperty] private string cashierName = "";
+    [ObservableProperty] private string terminalText = "";
+    [ObservableProperty] private string clock = "";
+    [ObservableProperty] private string currencySymbol = "";
+    [ObservableProperty] private string catalogText = "";
+
+    /// <summary>
+    /// Fixed once from the session permission at construction; it does not follow later changes to
+    /// the session.
+    /// </summary>
+    public bool CanHold { get; }
+
+    public CashierViewModel(PosCatalog catalog, HeldSaleService held, ApprovalService approvals,
+        ISessionContext session, AuditService audit, InventoryService inventory, ProductService products,
+        SettingsService settings, ShiftService shifts, SaleService sales, CustomerService customers,
+        ReceiptPrinter printer, HardwareSettingsService hardware, ReturnService returns, AuthRulesService rules)
     {
-        _shift = await _shifts.CurrentAsync();
-        if (_shift == null)
-        {
-            ShiftText = Loc.T("shift.none");
-            ShiftBlocked = false;
-            ShiftMessage = Loc.T("shift.openHint");
-            OpenPanel(CashierPanel.OpenShift, Loc.T("shift.openTitle"));
-            Show(BarState.Prompt, Loc.T("shift.openTitle"), Loc.T("shift.openHint"), "");
-            return;
-        }
-        ShiftText = Loc.F("shift.label", _shift.Id, _shift.UserName);
-        if (_shift.UserId != _session.User?.Id)
-        {
-            ShiftBlocked = true;
-            // Closing someone else's shift needs the shift.manage permission. This flag is only
-            // set on the blocked path.
-            CanCloseOtherShift = _session.Has("shift.manage");
-            ShiftMessage = Loc.F("shift.otherUser", _shift.UserName);
-            OpenPanel(CashierPanel.OpenShift, Loc.T("shift.blockedTitle"));
-            Show(BarState.Error, Loc.T("shift.blockedTitle"), ShiftMessage, "");
-        }
+        _catalog = catalog;
+        _held = held;
+        _approvals = approvals;
+        _session = session;
+        _audit = audit;
+        _inventory = inventory;
+        _products = products;
+        _shifts = shifts;
+        _sales = sales;
+        _customers = customers;
+        _printer = printer;
+        _hardware = hardware;
+        UseReturns(returns, rules);
+        UseOutbox();
+        // Read from the session once, when the constructor runs.
+        CanOpenDrawer = session.Has("pos.sell");
+        CanHold = session.Has("pos.hold");
+        CashierName = session.User?.FullName ?? "";
+        TerminalText = Loc.F("shell.terminal", session.TerminalCode);
+        // The constructor returns before any settings are read. InitAsync catches its own
+        // exceptions, logs them and shows them on the bar, so the discarded task never faults
+        // unobserved.
+        _ = InitAsync(settings);
     }
 
-    private void OpenPanel(CashierPanel panel, string title)
+    private async Task InitAsync(SettingsService settings)
     {
-        Panel = panel;
-        PanelTitle = title;
-    }
-
-    /// <summary>
-    /// Returns true only when the loaded shift belongs to the session user. Otherwise it starts a
-    /// reload without waiting, so the screen switches to the open or blocked prompt, and returns
-    /// false so the caller stops.
-    /// </summary>
-    private bool ShiftReady()
-    {
-        if (_shift != null && _shift.UserId == _session.User?.Id) return true;
-        _ = LoadShiftAsync();
-        return false;
-    }
-
-    [RelayCommand] private async Task OpenShiftAsync()
-    {
-        if (ShiftBlocked) return;
-        // An empty entry opens the shift with a zero float. A typed value such as 150 becomes the
-        // opening cash.
-        decimal opening = 0;
-        if (_buffer.Text.Length > 0 && !Num.TryParse(_buffer.Text, out opening))
-        {
-            Fail(Loc.T("err.number"));
-            return;
-        }
-        // This runs before the service call, so the entry is cleared even when opening fails.
-        ClearEntry();
         try
         {
-            var opened = await _shifts.OpenAsync(opening);
-            if (!opened.Ok)
-            {
-                FailKey(opened.ErrorKey!);
-                // Reloading after a refused open shows whatever shift now exists, for example one
-                // opened by another user.
-                await LoadShiftAsync();
-                return;
-            }
-            _shift = opened.Value;
-            ShiftText = Loc.F("shift.label", _shift.Id, _shift.UserName);
-            Panel = CashierPanel.None;
-            Show(BarState.Ok, Loc.F("shift.openedOk", _shift.Id), Loc.F("shift.float", M(opening)), "");
-        }
-        catch (Exception ex) { App.WriteLog(ex); FailKey("err.unexpected"); }
-    }
-
-    [RelayCommand] private async Task OpenCloseShiftAsync()
-    {
-        // The guards run in this order: pending credit, then no shift, then a non-empty cart, then
-        // unsent offline sales. Only when all of them pass is the summary fetched.
-        if (_credit != null) { Fail(Loc.T("ret.creditPending"), CreditText); return; }
-        if (_shift == null) { await LoadShiftAsync(); return; }  // nothing open — this opens it
-        if (!_cart.IsEmpty)
-        {
-            Fail(Loc.T("shift.closeNeedsEmpty"), Loc.T("pos.recallNeedsEmptyHint"));
-            return;
-        }
-        if (OutboxCount > 0) await SyncOutboxAsync();         // try first
-        // The count is checked again after the sync attempt, so only sales that are still unsent
-        // block the close.
-        if (OutboxCount > 0)
-        {
-            Fail(Loc.F("off.closeBlocked", OutboxCount), Loc.T("off.closeBlockedHint"));
-            return;
-        }
-        try
-        {
-            var summary = await _shifts.SummaryAsync(_shift.Id);
-            // A null summary returns without any message or panel change.
-            if (summary == null) return;
-            ShiftLines.Clear();
-            ShiftLines.Add(new ShiftLine(Loc.T("shift.salesCount"), summary.SalesCount.ToString(), false));
-            ShiftLines.Add(new ShiftLine(Loc.T("shift.salesTotal"), M(summary.SalesTotal), false));
-            foreach (var m in summary.ByMethod)
-                ShiftLines.Add(new ShiftLine($"   {Loc.T($"pay.method.{m.Method}")} ({m.Count})", M(m.Amount), true));
-            ShiftLines.Add(new ShiftLine(Loc.T("shift.openingCash"), M(summary.Shift.OpeningCash), false));
-            ShiftLines.Add(new ShiftLine(Loc.T("shift.cashSales"), M(summary.CashSales), false));
-            if (summary.ReturnsCount > 0)
-            {
-                // Refunds are shown with a leading minus sign, and they are only listed when the
-                // shift has any returns.
-                ShiftLines.Add(new ShiftLine(Loc.F("shift.refunds", summary.ReturnsCount), "−" + M(summary.Refunds), false));
-                ShiftLines.Add(new ShiftLine(Loc.T("shift.cashRefunds"), "−" + M(summary.CashRefunds), false));
-            }
-            ExpectedCashText = M(summary.ExpectedCash);
-            CountedCash = "";
-            CloseError = null;
-            OpenPanel(CashierPanel.CloseShift, Loc.F("shift.closeTitle", summary.Shift.Id));
-            FocusCounted?.Invoke(this, EventArgs.Empty);
-        }
-        catch (Exception ex) { App.WriteLog(ex); FailKey("err.unexpected"); }
-    }
-
-    [RelayCommand] private async Task CloseShiftAsync()
-    {
-        if (_shift == null) return;
-        // Counted cash must parse. Unlike the opening float, an empty entry is not taken as zero
-        // here.
-        if (!Num.TryParse(CountedCash, out var counted))
-        {
-            CloseError = Loc.T("shift.typeCounted");
-            return;
-        }
-        try
-        {
-            var closed = await _shifts.CloseAsync(_shift.Id, counted, null);
-            if (!closed.Ok) { CloseError = Loc.T(closed.ErrorKey!); return; }
-            var summary = closed.Value;
-            // Printing happens before _shift is cleared. Its result text is appended to the bar
-            // message.
-            var printed = await PrintAsync(ReceiptLayout.ShiftReport(summary, _store,
-                await HardwareAsync(), _currency), $"shift-{summary.Shift.Id}");
-            _shift = null;
-            // Any non-zero difference shows a warning. A null Difference also fails the == 0 test,
-            // so it warns while displaying 0. Only positive differences get a "+" prefix here.
-            Show(summary.Difference == 0 ? BarState.Ok : BarState.Warn,
-                Loc.F("shift.closedOk", summary.Shift.Id),
-                Loc.F("shift.diffText", (summary.Difference > 0 ? "+" : "") + M(summary.Difference ?? 0)) + printed,
-                M(counted));
-            Panel = CashierPanel.None;
-            // The reload finds whatever shift is now current, so after a successful close the
-            // screen returns to the open-shift prompt.
+            var store = await settings.GetStoreAsync();
+            // The currency must be known before the cart is rebuilt, because the cart takes its
+            // decimal places from it. For example, a three-decimal currency gives a cart that
+            // rounds to 0.001.
+            _currency = Currencies.Get(store.Currency);
+            _cart = new Cart(_currency.Decimals);
+            CurrencySymbol = Loc.Instance.IsArabic ? _currency.SymbolAr : _currency.SymbolEn;
+            // Each language prefers its own store name and falls back to the other when that name
+            // is empty. An Arabic screen with an empty NameAr shows NameEn.
+            StoreName = Loc.Instance.IsArabic
+                ? (store.NameAr.Length > 0 ? store.NameAr : store.NameEn)
+                : (store.NameEn.Length > 0 ? store.NameEn : store.NameAr);
+            ShowShareholder = store.ShareholderField;
+            await _catalog.LoadAsync();
+            CatalogText = Loc.F("pos.catalogCount", _catalog.Count);
+            // Set only after the catalogue load succeeds. If LoadAsync throws, IsReady stays false
+            // and the screen keeps refusing input.
+            IsReady = true;
+            Sync();
+            _store = store;
+            // The returned hardware settings are not kept here; each print asks HardwareAsync
+            // again.
+            await _hardware.GetAsync();
+            Show(BarState.Idle, Loc.T("pos.ready"), Loc.T("pos.readyHint"), "");
+            // The shift is loaded last, inside the same try. A failure there replaces the ready
+            // prompt with the error.
             await LoadShiftAsync();
         }
-        catch (Exception ex) { App.WriteLog(ex); CloseError = Loc.F("err.unexpected", ex.Message); }
+        catch (Exception e)
+        {
+            App.WriteLog(e);
+            Show(BarState.Error, Loc.F("err.unexpected", e.Message), "", "");
+        }
     }
 
-    [RelayCommand] private async Task CloseOtherShiftAsync()
+    public async Task RefreshCatalogAsync()
     {
-        if (_shift == null || !CanCloseOtherShift) return;
-        // This lifts the block and runs the normal close flow against the other user's shift,
-        // which is still in _shift.
-        ShiftBlocked = false;
-        await OpenCloseShiftAsync();
+        try
+        {
+            // The count text is updated only when the catalogue reports a change. Errors are
+            // logged and swallowed, so a failed refresh leaves the current catalogue in use.
+            if (await _catalog.RefreshIfChangedAsync())
+                CatalogText = Loc.F("pos.catalogCount", _catalog.Count);
+        }
+        catch (Exception e) { App.WriteLog(e); }
     }
 
     /// <summary>
-    /// Once any payment leg is recorded this shows an error and returns true, so a caller can
-    /// refuse to change the sale.
+    /// Day-month-year, then two spaces, then a 24-hour time. The invariant culture keeps the digits
+    /// Western in both languages.
     /// </summary>
-    private bool PaymentsLocked()
-    {
-        if (Payments.Count == 0) return false;
-        Fail(Loc.T("pay.locked"), Loc.T("pay.lockedHint"));
-        return true;
-    }
-
-    private decimal PaidTotal => Payments.Sum(p => p.Amount);
+    public void Tick() => Clock = DateTime.Now.ToString("dd-MM-yyyy  HH:mm", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// The result is clamped at zero. For example, a total of 18 with 20 paid gives 0 remaining,
-    /// and RefreshPay shows a change of 2.
+    /// Thousands separators and exactly the currency's decimals. With 3 decimals, 1234.5 becomes
+    /// "1,234.500".
     /// </summary>
-    private decimal Remaining => Math.Max(0, _cart.Totals.Total - PaidTotal);
+    private string M(decimal v) => v.ToString("N" + _currency.Decimals, CultureInfo.InvariantCulture);
+
+    private string Name(PosItem item) => item.Name(Loc.Instance.IsArabic);
+
+    private void Show(BarState state, string title, string detail, string amount)
+    {
+        BarState = state;
+        BarTitle = title;
+        BarDetail = detail;
+        BarAmount = amount;
+    }
+
+    private void Fail(string message, string detail = "")
+    {
+        Show(BarState.Error, message, detail, "");
+        // Every failure also plays the system error sound. Show alone stays silent.
+        System.Media.SystemSounds.Hand.Play();
+    }
+
+    /// <summary>
+    /// A null key falls back to the generic unexpected-error text.
+    /// </summary>
+    private void FailKey(string? key) => Fail(Loc.T(key ?? "err.unexpected"));
+
+    // ---------- customer ----------
+
+    public event EventHandler? CloseRequested;
+    public event EventHandler? FocusApproval;
+    public event EventHandler? FocusSearch;
 
     [RelayCommand]
-    private void OpenPay()
+    private async Task OpenCustomerAsync()
     {
-        if (_cart.IsEmpty) { Fail(Loc.T("pos.noLine")); return; }
-        if (!ShiftReady()) return;
-
-        PayError = null;
-        CardMethod = null;
-        // This runs before RefreshPay, so anything it changes appears in the figures shown.
-        ApplyCredit();
-        RefreshPay();
-        OpenPanel(CashierPanel.Pay, Loc.T("pay.title"));
-        Show(BarState.Prompt, Loc.T("pay.title"), Loc.T("pay.hint"), Total);
+        // Opens nothing while PaymentsLocked reports true.
+        if (PaymentsLocked()) return;
+        CustomerSearch = "";
+        NewCustomerName = NewCustomerPhone = "";
+        CustomerError = null;
+        OpenPanel(CashierPanel.Customer, Loc.T("cust.pick"));
+        // An empty search string is sent, so the panel opens already filled with the first 30
+        // active customers.
+        await SearchCustomersAsync();
+        FocusCustomer?.Invoke(this, EventArgs.Empty);
     }
 
-    private void RefreshPay()
-    {
-        var due = _cart.Totals.Total;
-        PayDue = M(due);
-        PayPaid = M(PaidTotal);
-        PayRemaining = M(Remaining);
-        PayChange = M(Math.Max(0, PaidTotal - due));
-        // The due > 0 test means a zero total never counts as complete.
-        PayComplete = PaidTotal >= due && due > 0;
-        CashChoices.Clear();
-        var left = Remaining;
-        if (left > 0)
-        {
-            // Worked example: with 17.30 left in a non-KWD currency, the choices are exact 17.30,
-            // then 18 from rounding up, then 20, 50 and 100. In KWD with 0.35 left, the choices
-            // are exact, then 1, then 0.5, 5 and 10.
-            CashChoices.Add(new CashChoice(left, Loc.F("pay.exact", M(left))));
-            var steps = _currency.Code == Currencies.KWD.Code
-                ? new[] { 0.5m, 1m, 5m, 10m, 20m }
-                : new[] { 5m, 10m, 20m, 50m, 100m, 200m, 500m };
-            var roundUp = Math.Ceiling(left);
-            if (roundUp > left) CashChoices.Add(new CashChoice(roundUp, M(roundUp)));
-            // The rounded-up value is excluded here so it is never listed twice. At most three
-            // larger notes are added.
-            foreach (var n in steps.Where(n => n > left && n != roundUp).Take(3))
-                CashChoices.Add(new CashChoice(n, M(n)));
-        }
-    }
+    /// <summary>
+    /// Raised on every search. Only the search holding the latest ticket may fill the results, so a
+    /// slow earlier query that returns late is dropped instead of overwriting newer ones.
+    /// </summary>
+    private int _customerTicket;
 
-    private void AddPayment(PaymentMethod method, decimal amount, string? reference)
+    private async Task SearchCustomersAsync()
     {
-        // A blank reference becomes null and the label gets no suffix. Otherwise the trimmed
-        // reference is stored and shown after "#".
-        var refText = string.IsNullOrWhiteSpace(reference) ? "" : $"  #{reference.Trim()}";
-        Payments.Add(new PaymentItem(method, amount, string.IsNullOrWhiteSpace(reference) ? null : reference.Trim(),
-            $"{Loc.T($"pay.method.{method}")}{refText}", M(amount)));
-        RefreshPay();
-        // The bar only changes when the bill is settled. It shows the change due if the cashier
-        // overpaid, or the finish hint otherwise.
-        if (PayComplete)
-            Show(BarState.Ok, Loc.T("pay.readyToFinish"), PaidTotal > _cart.Totals.Total
-                ? Loc.F("pay.changeDue", PayChange) : Loc.T("pay.finishHint"), PayChange);
-    }
-
-    [RelayCommand]
-    private void PayCash(CashChoice? choice)
-    {
-        PayError = null;
-        decimal amount;
-        // The amount comes from the chosen button first, then from typed entry, and if there is
-        // neither, from exactly the remaining amount.
-        if (choice is not null) amount = choice.Amount;
-        else if (_buffer.Text.Length > 0)
+        var ticket = ++_customerTicket;
+        try
         {
-            if (!Num.TryParse(_buffer.Text, out amount) || amount <= 0)
-            {
-                PayError = Loc.T("err.number");
-                return;
-            }
+            var rows = await _customers.SearchAsync(CustomerSearch, activeOnly: true, take: 30);
+            if (ticket != _customerTicket) return;
+            CustomerResults.Clear();
+            // Detail joins the phone and the labelled shareholder number with "  ·  ", skipping a
+            // null part. A customer with no shareholder number shows just the phone.
+            foreach (var c in rows)
+                CustomerResults.Add(new CustomerItem(c, c.Name,
+                    string.Join("  ·  ", new[] { c.Phone, c.ShareholderNo is null ? null : Loc.T("pos.shareholder") + " " + c.ShareholderNo }
+                        .Where(s => s is not null))));
         }
-        else amount = Remaining;
-
-        ClearEntry();
-        // The entry has already been cleared, so a rejected payment discards what was typed.
-        if (Remaining <= 0) { PayError = Loc.T("err.pay.notNeeded"); return; }
-        // The cap is the larger of 20 times the total or 1000. For example, a total of 30 caps at
-        // 1000 and a total of 80 caps at 1600.
-        if (amount > System.Math.Max(_cart.Totals.Total * 20, 1000))
-        {
-            PayError = Loc.T("err.pay.tooLarge");
-            return;
-        }
-        AddPayment(PaymentMethod.Cash, amount, null);
+        catch (Exception e) { App.WriteLog(e); }
     }
 
     [RelayCommand]
-    private void StartCard(string method)
+    private void PickCustomer(CustomerItem? item)
     {
-        PayError = null;
-        // Enum.Parse throws if the command parameter names no PaymentMethod member.
-        var card = Enum.Parse<PaymentMethod>(method);
-        var amount = Remaining;
-        // Without typed entry, the card charge defaults to the remaining amount.
-        if (_buffer.Text.Length > 0 && (!Num.TryParse(_buffer.Text, out amount) || amount <= 0))
-        {
-            PayError = Loc.T("err.number");
-            return;
-        }
-        ClearEntry();
-        if (Remaining <= 0) { PayError = Loc.T("err.pay.notNeeded"); return; }
-        // Unlike cash, a card leg cannot exceed the remaining amount, so card payments never
-        // produce change.
-        if (amount > Remaining) { PayError = Loc.T("err.pay.cardTooMuch"); return; }
-        // StartCard only stages the charge and prompts the cashier. No payment is recorded until
-        // ConfirmCard runs.
-        _cardAmount = amount;
-        CardAmountText = M(amount);
-        CardRef = "";
-        CardMethod = card;
-        Show(BarState.Prompt, Loc.F("pay.chargeOn", M(amount), Loc.T($"pay.method.{card}")),
-            Loc.T("pay.chargeHint"), M(amount));
+        if (item is null) return;
+        _cart.CustomerId = item.Row.Id;
+        CustomerName = item.Row.Name;
+        // A shareholder number already typed on the sale wins. The customer's card number is
+        // copied only into a blank field.
+        if (item.Row.ShareholderNo is { } card && ShareholderNo.Trim().Length == 0)
+            ShareholderNo = card;
+        Panel = CashierPanel.None;
+        Show(BarState.Ok, Loc.F("cust.selected", item.Row.Name), item.Detail, "");
     }
 
     [RelayCommand]
-    private void ConfirmCard()
+    private async Task AddCustomerAsync()
     {
-        // Does nothing when no card leg is pending, for example on a repeated confirm.
-        if (CardMethod is not { } card) return;
-        // Cash taken while the card waited may have settled the bill; the charge stays pending to
-        // be declined, as a card leg never gives change.
-        if (_cardAmount > Remaining) { PayError = Loc.T("err.pay.cardTooMuch"); return; }
-        AddPayment(card, _cardAmount, CardRef);
-        // Clearing this ends the pending state, so a second confirm cannot add the same leg twice.
-        CardMethod = null;
+        CustomerError = null;
+        try
+        {
+            // A null id asks for a new customer. The customer is saved as active, and a blank
+            // shareholder field is sent as null instead of an empty string.
+            var r = await _customers.SaveAsync(new CustomerInput(
+                null, NewCustomerName, NewCustomerPhone,
+                ShareholderNo.Trim().Length > 0 ? ShareholderNo.Trim() : null,
+                null, true));
+            // On failure the panel stays open and shows the localized error, and the sale keeps
+            // its current customer.
+            if (!r.Ok) { CustomerError = Loc.T(r.ErrorKey); return; }
+            // Straight onto the sale.
+            PickCustomer(new CustomerItem(
+                new CustomerRow(r.Value, NewCustomerName.Trim(), NewCustomerPhone.Trim(), null, null, true, 0, 0),
+                NewCustomerName.Trim(), NewCustomerPhone.Trim()));
+        }
+        catch (Exception e) { App.WriteLog(e); CustomerError = Loc.F("err.unexpected", e.Message); }
     }
+
+    [RelayCommand]
+    private void RemoveCustomer()
+    {
+        // Only the customer id and name are cleared. A shareholder number typed for the sale stays
+        // in place.
+        _cart.CustomerId = null;
+        CustomerName = "";
+    }
+
+    // ---------- returns ----------
+
+    public ObservableCollection<ReturnLineItem> ReturnLines { get; } = new();
+    public ObservableCollection<Choice> RefundChoices { get; } = new();
+    /// <summary>
+    /// Built once from every ReturnCondition value. Each value's name is both the choice key and
+    /// part of its localization key.
+    /// </summary>
+    public IReadOnlyList<Choice> ConditionChoices { get; } =
+        Enum.GetValues<ReturnCondition>().Select(c => new Choice(c.ToString(), Loc.T($"ret.cond.{c}"))).ToList();
+
+    [ObservableProperty] private string returnNumber = "";
+    [ObservableProperty] private string returnTitle = "";
+    [ObservableProperty] private string returnReason = "";
+    /// <summary>
+    /// The method name as text, so the refund starts as cash.
+    /// </summary>
+    [ObservableProperty] private string refundMethod = nameof(PaymentMethod.Cash);
+    [ObservableProperty] private string returnTotal = "0.000";
+    [ObservableProperty] private string creditText = "";
+    [ObservableProperty] private string cardUid = "";
+
+    /// <summary>
+    /// Like ApprovalPassword, a plain property with no change notification.
+    /// </summary>
+    public string ApprovalPin { get; set; } = "";
 }
