@@ -62,7 +62,7 @@ public void Backspace()
     {
         // Only 1 to 9999 is accepted. Typing 3 then * gives "× 3"; 0, 12000 or an empty buffer
         // fails and keeps the typed text.
-        if (!Num.TryParse(_buffer.Text, out var qty) || qty <= 0 || qty > 9999)
+        if (!Num.TryParse(_buffer.Text, out var qty) || qty <= 0 || qty > Cart.MaxQty)
         {
             Fail(Loc.T("pos.typeQtyFirst")); return;
         }

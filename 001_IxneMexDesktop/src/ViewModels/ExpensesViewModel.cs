@@ -174,7 +174,7 @@ public sealed partial class ExpensesViewModel : ViewModelBase
             var info = new FileInfo(path);
             if (!info.Exists) { Error = Loc.T("err.expense.fileMissing"); return; }
             // 5 × 1024 × 1024 = 5,242,880 bytes; a file of exactly that size is still accepted.
-            if (info.Length > 5L * 1024 * 1024)
+            if (info.Length > ExpenseService.MaxAttachmentBytes)
             { Error = Loc.T("err.expense.fileSize"); return; }
             var bytes = await File.ReadAllBytesAsync(path);
             file = new ExpenseFile(info.Name, bytes);

@@ -166,7 +166,7 @@ public sealed partial class InventoryViewModel : ViewModelBase
             Search,
             int.TryParse(CategoryId, out var cid) ? cid : null,
             Filter == "low",
-            Filter switch { "expiring" => 30, "expired" => -1, _ => null },
+            Filter switch { "expiring" => InventoryService.ExpiryWarningDays, "expired" => -1, _ => null },
             Filter == "instock",
             500);
         var rows = await _inventory.BalancesAsync(query);
