@@ -163,12 +163,12 @@ public sealed partial class CashierViewModel : ObservableObject
                 + (sale.AlreadyReturned > 0 ? $"  ·  {Loc.F("ret.alreadyReturned", M(sale.AlreadyReturned))}" : "");
 
             ReturnLines.Clear();
-            var arName = Loc.Instance.IsArabic;
+            var arabic = Loc.Instance.IsArabic;
             foreach (var l in sale.Lines)
             {
                 // Picks the name in the current UI language and falls back to the other language
                 // when that one is empty.
-                var name = arName
+                var name = arabic
                     ? (l.NameAr.Length > 0 ? l.NameAr : l.NameEn)
                     : (l.NameEn.Length > 0 ? l.NameEn : l.NameAr);
                 var item = new ReturnLineItem(l, name);

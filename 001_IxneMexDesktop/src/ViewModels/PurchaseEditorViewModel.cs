@@ -214,7 +214,7 @@ public sealed partial class PurchaseEditorViewModel : ViewModelBase
         string s = ProductSearch.Trim();
         // An empty search clears the results without querying.
         var rows = s.Length == 0
-            ? (IReadOnlyList<ProductRow>)[]
+            ? []
             : await _products.SearchAsync(new ProductQuery(s, null, true, false, 20));
         // Checked again after the query, because a newer keystroke may have started a search while
         // this one ran.
@@ -436,7 +436,7 @@ public sealed partial class PurchaseEditorViewModel : ViewModelBase
     partial void OnSupplierIdChanged(string value)
     {
         // Picking a supplier brings their payment terms in: the due date follows the invoice date by that many days.
-        if (!IsDraft || !int.TryParse(value, out int id) || _supplierRows.FirstOrDefault(x => x.Id == id) is not { PaymentTermsDays: > 0 } term)
+        if (!IsDraft || !int.TryParse(value, out int id) || _supplierRows.FirstOrDefault(x => x.Id == id) is not { PaymentTermsDays: > 0 } supplier)
         {
             return;
         }
@@ -444,7 +444,7 @@ public sealed partial class PurchaseEditorViewModel : ViewModelBase
         // date, DueDate is left unchanged.
         if (InvoiceDate is { } invoiceDate)
         {
-            DueDate = invoiceDate.AddDays(term.PaymentTermsDays);
+            DueDate = invoiceDate.AddDays(supplier.PaymentTermsDays);
         }
     }
     /// <summary>

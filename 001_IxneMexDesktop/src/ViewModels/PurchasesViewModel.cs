@@ -52,8 +52,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase
     {
         // A command parameter wins over the current selection, and with neither the editor opens a
         // new purchase.
-        PurchaseItem? selected = item ?? Selected;
-        return OpenAsync(selected == null ? null : selected.Row.Id);
+        return OpenAsync((item ?? Selected)?.Row.Id);
     }
 
     partial void OnStatusChanged(string value) => _ = SafeAsync(LoadAsync);

@@ -31,7 +31,7 @@ public sealed partial class SetupViewModel : ViewModelBase
         _nameAr = ""; _nameEn = ""; _phone = ""; _address = "";
         _currency = Currencies.KWD.Code;
         // Starts from the language the interface is already using.
-        _language = global::IxneMex.Desktop.Localization.Loc.Instance.Language;
+        _language = Loc.Instance.Language;
         _shareholderField = true;
         _adminFullName = ""; _adminUserName = "admin";
         CurrencyChoices = Currencies.All.Select(c => new Choice(c.Code, $"{c.Code} — {c.SymbolAr}")).ToList();

@@ -8,10 +8,7 @@
  */
 using System.Collections.ObjectModel;
 using System.IO;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -233,7 +230,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         var sb = new StringBuilder();
         // The first line holds the supplier name, the opening label and the opening amount. The
         // header row below is written without Csv, so its labels go out as they are.
-        sb.AppendLine(string.Join(",", Csv(Name), Csv(Loc.T("sup.opening")), Csv(Opening.ToString())));
+        sb.AppendLine(string.Join(",", Csv(Name), Csv(Loc.T("sup.opening")), Csv(Opening)));
         sb.AppendLine(string.Join(",",
             Loc.T("rc.date"), Loc.T("sup.kind"), Loc.T("sup.reference"), Loc.T("sup.detail"),
             Loc.T("sup.debit"), Loc.T("sup.credit"), Loc.T("sup.balance")));
@@ -241,12 +238,12 @@ public sealed partial class SuppliersViewModel : ViewModelBase
         // Rows are exported from the strings already formatted for display, so the CSV matches the
         // screen, including blank debit and credit cells.
         foreach (var x in Statement)
-            sb.AppendLine(string.Join(",", Csv(x.Date.ToString()), Csv(x.Kind.ToString()), Csv(x.Reference),
-                Csv(x.Detail), Csv(x.Debit.ToString()), Csv(x.Credit.ToString()), Csv(x.Balance.ToString())));
+            sb.AppendLine(string.Join(",", Csv(x.Date), Csv(x.Kind), Csv(x.Reference),
+                Csv(x.Detail), Csv(x.Debit), Csv(x.Credit), Csv(x.Balance)));
 
         // Puts the closing label in the second column and the closing balance in the seventh,
         // under Balance.
-        sb.AppendLine(string.Join(",", "", Csv(Loc.T("sup.closing")), "", "", "", "", Csv(Closing.ToString())));
+        sb.AppendLine(string.Join(",", "", Csv(Loc.T("sup.closing")), "", "", "", "", Csv(Closing)));
         return sb.ToString();
     }
 
